@@ -127,7 +127,7 @@ public sealed class App : Application
         // InitCore ever running.
         if (UI.EulaWindow.NeedsAcceptance)
         {
-            var tos = new UI.EulaWindow(updateMode: false, onDone: accepted =>
+            var tos = new UI.EulaWindow(readOnly: false, onDecision: accepted =>
             {
                 if (accepted) InitCore();
                 else Shutdown();
@@ -329,7 +329,7 @@ public sealed class App : Application
         menu.Add(Item("Сообщить об ошибке или идее…", () => new UI.FeedbackDialog().Show()));
         menu.Add(Item("Проверить обновления…", () => Updater.Shared.Check(manual: true)));
         menu.Add(Item("О программе…", () => new UI.AboutWindow().Show()));
-        menu.Add(Item("Лицензионное соглашение…", () => new UI.EulaWindow(updateMode: true).Show()));
+        menu.Add(Item("Лицензионное соглашение…", () => new UI.EulaWindow(readOnly: true).Show()));
         menu.Add(Item("Выйти", Shutdown));
         _tray.Menu = menu;
         _tray.ToolTipText = StatusLine();

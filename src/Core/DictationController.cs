@@ -427,7 +427,7 @@ public sealed class DictationController
             var target = ForegroundApp.Capture();
             Hud.Hide();
             SpeechReviewWindow.ShowReview(text, issues, target, prevScore,
-                ReviewMode.Decide, HandleReviewDecision);
+                ReviewMode.Dictation, HandleReviewDecision);
             return;
         }
         Insert(text);

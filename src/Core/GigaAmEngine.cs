@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
 using Avalonia.Threading;
-using Shepot.Ui;
 
 namespace Shepot.Core;
 

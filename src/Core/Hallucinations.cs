@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using Avalonia.Threading;
-using Shepot.Ui;
 
 namespace Shepot.Core;
 

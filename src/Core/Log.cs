@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using Avalonia.Threading;
-using Shepot.Ui;
 
 namespace Shepot.Core;
 

@@ -1,6 +1,5 @@
 using System.IO;
 using Avalonia.Threading;
-using Shepot.Ui;
 
 namespace Shepot.Core;
 

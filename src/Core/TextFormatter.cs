@@ -152,12 +152,12 @@ public static class TextFormatter
                 case Raw r: parts.Add(r.T); break;
                 case Heading h:
                     // Plain output keeps only the heading text, without any level marker.
-                    parts.Add(format == OutputFormat.Github
+                    parts.Add(format == OutputFormat.Markdown
                         ? new string('#', h.Lvl) + " " + h.T : h.T);
                     break;
                 case BulletList d:
                     // Plain output marks bullets with an em dash.
-                    var marker = format == OutputFormat.Github ? "- " : "— ";
+                    var marker = format == OutputFormat.Markdown ? "- " : "— ";
                     parts.Add(string.Join("\n", d.Items.Select(i => marker + i)));
                     break;
                 case NumberedList k:
@@ -299,4 +299,15 @@ public static class TextFormatter
     private sealed record BulletList(List<string> Items) : Block;
     private sealed record NumberedList(List<string> Items) : Block;
     private sealed record Raw(string T) : Block;
+}
+
+public enum OutputFormat { Markdown, Plain }
+
+public sealed class FormatterConfig
+{
+    public OutputFormat Format = OutputFormat.Markdown;
+    public Dictionary<string, string> Macros = new();
+
+    /// <summary>"plain" — простой текст; всё остальное — Markdown.</summary>
+    public static OutputFormat ParseFormat(string name) => name == "plain" ? OutputFormat.Plain : OutputFormat.Markdown;
 }

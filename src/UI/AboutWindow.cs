@@ -29,7 +29,7 @@ public sealed class AboutWindow : Window
             {
                 new TextBlock { Text = "Шёпот", FontSize = 24, FontWeight = FontWeight.Bold },
                 new TextBlock {
-                    Text = $"Версия {Brand.Version} для Windows (сборка {Brand.Build})"
+                    Text = $"Версия {App.Version} для Windows (сборка {App.Build})"
                 },
                 new TextBlock
                 {

@@ -50,3 +50,8 @@ public sealed class ReviewDecision
     public ReviewAction Action;
     public string Text = "";
 }
+
+/// <summary>Inspect — разбор уже вставленного текста; Dictation — диктовка ждёт решения.</summary>
+public enum ReviewMode { Inspect, Dictation }
+
+public enum ReviewAction { Insert, CopyClean, Cancel, Retry, Close }
