@@ -173,6 +173,7 @@ public sealed class App : Application
             {
                 _lastProgressPercent = percent;
                 RebuildMenu();
+                UI.SettingsWindow.RefreshIfVisible();
                 // The HUD shows download progress only while idle, so it never covers the
                 // recording or transcribing display.
                 if (_controller!.Current == DictationController.Phase.Idle)
@@ -186,6 +187,7 @@ public sealed class App : Application
             if (err != null) { hud.Flash("Модель не загрузилась: " + err); Beeps.ErrorCue(); }
             else { hud.Flash("Модель загружена ✓"); _controller!.StartServer(); }
             RebuildMenu();
+            UI.SettingsWindow.RefreshIfVisible();
         });
 
         UI.SettingsWindow.RestartEngine = () => _controller.StartServer();

@@ -52,14 +52,14 @@ public sealed class MacroEditorWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
         _list = new ListBox { ItemsSource = _rows, MinWidth = 220 };
-        _list.SelectionChanged += (_, _) => ShowSelected();
+        _list.SelectionChanged += (_, _) => { if (!_loading) ShowSelected(); };
 
         _trigger = new TextBox { Watermark = "ключевая фраза (произносится отдельным предложением)" };
-        _trigger.TextChanged += (_, _) => EditChanged(triggerChanged: true);
+        _trigger.TextChanging += (_, _) => EditChanged(triggerChanged: true);
 
         _body = new TextBox { AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Height = 232,
                               Watermark = "текст, который подставится вместо фразы" };
-        _body.TextChanged += (_, _) => EditChanged(triggerChanged: false);
+        _body.TextChanging += (_, _) => EditChanged(triggerChanged: false);
 
         _status = new TextBlock { FontSize = 11.5,
             Foreground = new SolidColorBrush(Color.FromRgb(0x77, 0x77, 0x80)),
@@ -172,7 +172,7 @@ public sealed class MacroEditorWindow : Window
 
     private void EditChanged(bool triggerChanged)
     {
-        // Writing Text into the boxes from ShowSelected or Reload fires TextChanged; without this
+        // Writing Text into the boxes from ShowSelected or Reload fires TextChanging; without this
         // guard, merely selecting a row would overwrite it and schedule a save.
         if (_loading) return;
         if (_list.SelectedItem is not Row row) return;
@@ -187,7 +187,7 @@ public sealed class MacroEditorWindow : Window
             row.Trigger = _trigger.Text ?? "";
             // ListBox не всегда перерисовывает поле отображения — дёргаем повторно через ObservableCollection.
             var index = _rows.IndexOf(row);
-            if (index >= 0) { _rows[index] = row; _list.SelectedIndex = index; }
+            if (index >= 0) { _loading = true; _rows[index] = row; _list.SelectedIndex = index; _loading = false; }
         }
         ScheduleSave();
     }
