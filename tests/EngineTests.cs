@@ -7,7 +7,7 @@ namespace Shepot.Tests;
 /// <summary>Движки распознавания и советник против стоек из stubs/ (нужен python3).</summary>
 public class EngineTests
 {
-    static readonly string Stubs = FindStubs();
+    internal static readonly string Stubs = FindStubs();
 
     static string FindStubs()
     {

@@ -327,8 +327,26 @@ public class WindowsTests
             s.AdvisorStyle = "cat";
             var d = Review(ReviewMode.Inspect, "Скопировать перевод");
             Assert.Equal((ReviewAction.CopyClean, AdvisorEngine.AnimalTranslate(Phrase, true)), Decision(d));
+
+            // The answer of the llama-server stand-in, which drops the set-off «Ну».
+            Environment.SetEnvironmentVariable("SHEPOT_LLAMA_BIN", Path.Combine(EngineTests.Stubs, "llama-server"));
+            Directory.CreateDirectory(AdvisorEngine.ModelDir);
+            using (var f = File.Create(AdvisorEngine.ModelPath)) f.SetLength(2_000_000_000);
+            Line(() => s.AdvisorStyle = "business");
+            var w = Last("Грамотная речь");
+            for (int i = 0; i < 100 && !Texts(w).Contains("ИИ-оценка"); i++)
+                Dispatcher.UIThread.MainLoop(new CancellationTokenSource(100).Token);
+            Assert.Contains("ИИ-оценка: 3 из 5", Texts(w));
+            Assert.Contains("Это более лучше, чем было вчера.", Texts(w));
+            Assert.True(Btn(w, "Вставить вариант советника").IsVisible);
         }
-        finally { (s.StyleAdvisor, s.AdvisorIntensity, s.AdvisorStyle) = was; }
+        finally
+        {
+            (s.StyleAdvisor, s.AdvisorIntensity, s.AdvisorStyle) = was;
+            AdvisorEngine.Shared.Shutdown();
+            File.Delete(AdvisorEngine.ModelPath);
+            Environment.SetEnvironmentVariable("SHEPOT_LLAMA_BIN", null);
+        }
     }
 
     [AvaloniaFact]
