@@ -24,7 +24,7 @@ public class EngineTests
         return was;
     }
 
-    static void Sparse(string path, long size)
+    internal static void Sparse(string path, long size)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         using var f = File.Create(path);

@@ -330,8 +330,7 @@ public class WindowsTests
 
             // The answer of the llama-server stand-in, which drops the set-off «Ну».
             Environment.SetEnvironmentVariable("SHEPOT_LLAMA_BIN", Path.Combine(EngineTests.Stubs, "llama-server"));
-            Directory.CreateDirectory(AdvisorEngine.ModelDir);
-            using (var f = File.Create(AdvisorEngine.ModelPath)) f.SetLength(2_000_000_000);
+            EngineTests.Sparse(AdvisorEngine.ModelPath, 2_000_000_000);
             Line(() => s.AdvisorStyle = "business");
             var w = Last("Грамотная речь");
             for (int i = 0; i < 100 && !Texts(w).Contains("ИИ-оценка"); i++)
