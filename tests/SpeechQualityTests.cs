@@ -32,6 +32,15 @@ public class SpeechQualityTests
     }
 
     [Fact]
+    public void LineBreakEndsASentenceAndMarkersStay()
+    {
+        Assert.Equal(("## Итоги недели\n\nЯ думаю, что это лучше.", 1), SpeechQuality.AutoClean("## Итоги недели\n\nНу, я думаю, что это лучше."));
+        Assert.Equal(("- купить хлеб\n- молоко", 1), SpeechQuality.AutoClean("- купить хлеб\n- ну, молоко"));
+        Assert.Empty(SpeechQuality.Analyze("## Бюджет\n\nБюджет утверждён."));
+        Assert.Empty(Of(IssueKind.Style, "## Итоги, планы, сроки\n\nА, б, в, г."));
+    }
+
+    [Fact]
     public void RepeatInARowCutsSecondCopy()
     {
         var rep = Of(IssueKind.Repetition, "Я я я думаю, это, это так.");

@@ -36,9 +36,12 @@ public static class SpeechQuality
     static readonly Regex Fillers = new(
         @"\b(?:ну|как\s+бы|короче|типа|значит|в\s+общем|вот|это\s+самое|так\s+сказать|собственно|блин|(?<h>э+м*|(?<!\d\s*)м{2,}))\b", Opt);
     // The same word twice in a row; the lookahead lets «я я я» yield two repeats.
-    static readonly Regex Repeat = new(@"\b(\p{L}+)(?=((?:\s*,\s*|\s+)\1)\b)", Opt);
+    static readonly Regex Repeat = new(@"\b(\p{L}+)(?=((?:[^\S\n]*,[^\S\n]*|[^\S\n]+)\1)\b)", Opt);
     static readonly Regex Word = new(@"\p{L}+", RegexOptions.Compiled);
-    static readonly Regex Sentence = new(@"\S.*?(?:[.!?…]+(?=\s|$)|$)", RegexOptions.Singleline | RegexOptions.Compiled);
+    // A sentence ends at «.!?…» or at a line's end: a heading or a list item is a sentence of its own.
+    static readonly Regex Sentence = new(@"\S.*?(?:[.!?…]+(?=\s|$)|$)", RegexOptions.Multiline | RegexOptions.Compiled);
+    // What may stand between a line's start and its first word: a Markdown or plain marker («## », «- », «— », «1. »).
+    static readonly Regex LineHead = new(@"^[ \t]*(?:(?:#+|[-—]|\d+\.)[ \t]+)?$", RegexOptions.Compiled);
 
     // Pronouns, conjunctions and prepositions of four letters or more: no overused-word finding
     // for them (forms of «который» are checked by prefix).
@@ -80,8 +83,9 @@ public static class SpeechQuality
             while (l >= 0 && char.IsWhiteSpace(text[l])) l--;
             int r = m.Index + m.Length;
             while (r < text.Length && char.IsWhiteSpace(text[r])) r++;
-            char left = l < 0 || ".!?…".Contains(text[l]) ? 's' : text[l] == ',' ? ',' : 'w';
-            char right = r >= text.Length || ".!?…".Contains(text[r]) ? 's' : text[r] == ',' ? ',' : 'w';
+            char left = SentenceStart(text, m.Index) ? 's' : text[l] == ',' ? ',' : 'w';
+            char right = r >= text.Length || ".!?…".Contains(text[r]) || text[(m.Index + m.Length)..r].Contains('\n') ? 's'
+                : text[r] == ',' ? ',' : 'w';
             bool setOff = left != 'w' && right != 'w' && (left == ',' || right == ',');
             bool hesitation = m.Groups["h"].Success;
             if (!setOff && !hesitation) continue;
@@ -167,6 +171,14 @@ public static class SpeechQuality
         return issues.OrderBy(i => i.Range.Location).ToList();
     }
 
+    /// <summary>Начинается ли предложение в позиции p: в начале текста, после «.!?…» или в начале строки (за маркером).</summary>
+    static bool SentenceStart(string text, int p)
+    {
+        int l = p - 1;
+        while (l >= 0 && char.IsWhiteSpace(text[l])) l--;
+        return l < 0 || ".!?…".Contains(text[l]) || LineHead.IsMatch(text[(text.LastIndexOf('\n', p - 1) + 1)..p]);
+    }
+
     static SpeechIssue Style(string text, string hint, TextRange range) =>
         new() { Kind = IssueKind.Style, Text = text, Hint = hint, Range = range };
 
@@ -188,10 +200,10 @@ public static class SpeechQuality
     static readonly Regex Spaces = new(@"[ \t]{2,}", RegexOptions.Compiled);
     static readonly Regex SpaceBeforePunct = new(@"[ \t]+([,.!?:;…])", RegexOptions.Compiled);
     static readonly Regex Commas = new(@",(?:\s*,)+", RegexOptions.Compiled);
-    static readonly Regex LeadingComma = new(@"(^|[.!?…])[\s,]*,\s*", RegexOptions.Compiled);
+    static readonly Regex LeadingComma = new(@"(^|[.!?…])[^\S\n]*(?:,[^\S\n]*)+", RegexOptions.Multiline | RegexOptions.Compiled);
 
     /// <summary>Текст без удаляемых замечаний; швы зашиты: без двойных пробелов и запятых,
-    /// без запятой в начале предложения, с заглавной буквы в начале.</summary>
+    /// без запятой в начале предложения или строки, с заглавной буквы в начале.</summary>
     public static string Clean(string text, List<SpeechIssue> issues)
     {
         var cut = new bool[text.Length];
@@ -204,11 +216,7 @@ public static class SpeechQuality
         for (int p = 0; p < text.Length; p++)
         {
             if (cut[p])
-            {
-                int l = p - 1;
-                while (l >= 0 && char.IsWhiteSpace(text[l])) l--;
-                cap |= char.IsUpper(text[p]) && (l < 0 || ".!?…".Contains(text[l]));
-            }
+                cap |= char.IsUpper(text[p]) && SentenceStart(text, p);
             else if (cap && char.IsLetter(text[p])) { sb.Append(char.ToUpper(text[p])); cap = false; }
             else sb.Append(text[p]);
         }
