@@ -196,6 +196,15 @@ public class EngineTests
             (code, output) = TestSetup.Run("--advisor-test", "Ну, я, короче, приду завтра.", "5", "business");
             Assert.Equal(0, code);
             Assert.Equal("ИИ-ОЦЕНКА: 3 из 5\nТЕКСТ: Я приду завтра.", output.TrimEnd().ReplaceLineEndings("\n"));
+
+            // A server that never answers /health is stopped when the wait ends, not left running.
+            var silent = Path.Combine(TestSetup.Home, "silent-llama");
+            File.WriteAllText(silent, "#!/bin/sh\necho $$ > \"$0.pid\"\nexec sleep 600\n");
+            File.SetUnixFileMode(silent, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Env("SHEPOT_LLAMA_BIN", silent);
+            var e = Assert.Throws<AdvisorException>(() => AdvisorEngine.Shared.Suggest("Привет.", "business", 5, true).GetAwaiter().GetResult());
+            Assert.Contains("советник не отвечает", e.Message);
+            Assert.Throws<ArgumentException>(() => System.Diagnostics.Process.GetProcessById(int.Parse(File.ReadAllText(silent + ".pid"))));
         }
         finally
         {

@@ -31,5 +31,7 @@ public class ProgramTests
         Assert.Equal("## Итоги\n\n- Купить хлеб.\n- Купить молоко.", md.TrimEnd());
         var (_, plain) = TestSetup.Run("--format", "plain", text);
         Assert.Equal("Итоги\n\n— Купить хлеб.\n— Купить молоко.", plain.TrimEnd());
+        (_, md) = TestSetup.Run("--format", "markdown", "Список. Купить хлеб. Заголовок. Итоги недели. Мы закончили.");
+        Assert.Equal("- Купить хлеб.\n\n## Итоги недели\n\nМы закончили.", md.TrimEnd());
     }
 }

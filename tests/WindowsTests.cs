@@ -189,6 +189,16 @@ public class WindowsTests
         Click(Btn(w, "Удалить"));
         Assert.Empty(Corrections.Load());
         Assert.Equal(0, dict.ItemCount);
+
+        File.WriteAllText(Paths.CorrectionsFile, "{\"проэкт\": \"проект\",");
+        Click(Btn(w, "Добавить пару…"));
+        learn = Last("Выучить слово");
+        boxes = learn.GetLogicalDescendants().OfType<TextBox>().ToList();
+        Type(boxes[0], "пороль");
+        Type(boxes[1], "пароль");
+        Click(Btn(learn, "Выучить"));
+        Assert.Equal("{\"проэкт\": \"проект\",", File.ReadAllText(Paths.CorrectionsFile));
+        File.Delete(Paths.CorrectionsFile);
         w.Close();
     }
 
@@ -234,6 +244,8 @@ public class WindowsTests
 
             Click(Btn(w, "+ Добавить"));
             Type(trigger, "адрес");
+            Assert.True(trigger.IsFocused && trigger.IsEnabled);
+            Assert.Equal(5, trigger.CaretIndex);
             Type(body, "ул. Ленина, 1");
             Assert.Equal("адрес", list.SelectedItem!.ToString());
             Dispatcher.UIThread.MainLoop(new CancellationTokenSource(700).Token);

@@ -217,6 +217,9 @@ public sealed class AdvisorEngine
                 catch { }
                 await Task.Delay(300);
             }
+            // The server that never answered is stopped, so the next call does not start a second one
+            // beside it.
+            Shutdown();
             SetState(Status.Failed, "советник не отвечает");
             return false;
         }
@@ -230,7 +233,9 @@ public sealed class AdvisorEngine
         _idleTimer?.Dispose(); _idleTimer = null;
         if (_process != null)
         {
-            try { _process.Kill(entireProcessTree: true); } catch { }
+            // Waiting for the exit releases the model file before DeleteModel removes it.
+            try { _process.Kill(entireProcessTree: true); _process.WaitForExit(5000); } catch { }
+            _process.Dispose();
             _process = null;
         }
         _port = 0;
@@ -241,7 +246,7 @@ public sealed class AdvisorEngine
     {
         // при простое 5 минут — выгружаем модель из памяти
         _idleTimer?.Dispose();
-        // Each request resets the timer, so the server stops 300 s after the last Suggest call.
+        // Each request resets the timer, so the server stops 300 s after the last Suggest call ends.
         _idleTimer = new Timer(_ =>
         {
             Log.Info("Советник: остановлен по простою");
@@ -416,6 +421,8 @@ public sealed class AdvisorEngine
         if (!BinaryAvailable) throw new AdvisorException("в комплекте нет llama-server");
 
         var inten = intensity ?? Settings.Shared.AdvisorIntensity;
+        // The idle shutdown must not stop the server under this request; finally schedules it again.
+        _idleTimer?.Dispose();
         if (!await StartServerIfNeeded())
             throw new AdvisorException("советник не запустился" + (FailureReason!.Length > 0 ? " (" + FailureReason + ")" : ""));
 

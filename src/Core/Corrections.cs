@@ -31,6 +31,18 @@ public static class Corrections
         catch { return new(); }
     }
 
+    // The file as Add and Remove edit it; null when it exists but can't be read or parsed, where
+    // Load gives an empty list and saving that would wipe every learned correction.
+    private static Dictionary<string, string>? ReadForEdit()
+    {
+        try
+        {
+            if (!File.Exists(Paths.CorrectionsFile)) return new();
+            return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Paths.CorrectionsFile)) ?? new();
+        }
+        catch (Exception e) { Log.Info("Словарь: файл не прочитан, изменения не сохранены (" + e.Message + ")"); return null; }
+    }
+
     private static void Save(Dictionary<string, string> dict)
     {
         var opts = new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
@@ -48,7 +60,8 @@ public static class Corrections
         if (w.Length == 0 || r.Length == 0) return;
         // This is a read-modify-write of the whole file; concurrent callers can overwrite each
         // other's changes.
-        var dict = Load().ToDictionary(p => p.Wrong, p => p.Right);
+        var dict = ReadForEdit();
+        if (dict == null) return;
         dict[w] = r;
         Save(dict);
         Log.Info($"Словарь: выучено «{w}» → «{r}»");
@@ -56,7 +69,8 @@ public static class Corrections
 
     public static void Remove(string wrong)
     {
-        var dict = Load().ToDictionary(p => p.Wrong, p => p.Right);
+        var dict = ReadForEdit();
+        if (dict == null) return;
         // Remove uses the key exactly as given, without trimming or lower-casing, unlike Add.
         dict.Remove(wrong);
         Save(dict);

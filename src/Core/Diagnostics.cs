@@ -29,7 +29,7 @@ public static class Diagnostics
         // marker line with the error message.
         try {
             var s = Settings.Shared;
-            var proc = System.Diagnostics.Process.GetCurrentProcess();
+            using var proc = System.Diagnostics.Process.GetCurrentProcess();
             string app = Paths.AppDir.TrimEnd('\\', '/');
             string programs = Path.Combine(Environment.GetFolderPath(
                 Environment.SpecialFolder.LocalApplicationData), "Programs");

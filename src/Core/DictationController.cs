@@ -41,9 +41,17 @@ public sealed class DictationController
     public DictationController(HudWindow hud) {
         Hud = hud;
         // Server state events come from another thread and are marshalled to the UI thread;
-        // reaching Ready sends the recordings queued while it was starting.
+        // reaching Ready sends the recordings queued while it was starting, a failed start drops
+        // them.
         Server.OnState += state => Dispatcher.UIThread.Post(() => {
             if (state == WhisperServer.State.Ready) FlushPending();
+            else if (state == WhisperServer.State.Failed && _pendingWavs.Count > 0) {
+                _pendingWavs.Clear();
+                if (_inFlight == 0 && Current == Phase.Transcribing) SetPhase(Phase.Idle);
+                Hud.Flash("Ошибка распознавания");
+                Beeps.ErrorCue();
+                Log.Info("Ошибка распознавания: " + Server.FailureReason);
+            }
             OnPhaseChange?.Invoke();
         });
         // Auto-stop fires on the capture thread, so Finish is posted to the UI thread.
@@ -176,14 +184,15 @@ public sealed class DictationController
         Beeps.StopCue();
 
         // At 16 kHz, 4000 samples is 250 ms.
+        // Earlier recordings may still be processing, as in Cancel.
         if (samples.Length <= 4000) {
-            SetPhase(Phase.Idle);
+            SetPhase(_inFlight > 0 ? Phase.Transcribing : Phase.Idle);
             Hud.Flash("Слишком коротко");
             return;
         }
         // Есть ли в записи вообще голос: на тишине Whisper выдумывает текст.
         if (voicedMs < 250) {
-            SetPhase(Phase.Idle);
+            SetPhase(_inFlight > 0 ? Phase.Transcribing : Phase.Idle);
             Hud.Flash("Похоже, тишина");
             // Dividing by 16 turns 16 kHz samples into milliseconds: 48000 samples is 3000 ms.
             Log.Info($"Запись отброшена: звука {(int)voicedMs} мс из {samples.Length / 16} мс");

@@ -123,6 +123,7 @@ public static class TextFormatter
                 if (pendingHeading is { } h)
                 {
                     FlushPara();
+                    FlushList();
                     blocks.Add(new Heading(h, HeadingText(text)));
                     pendingHeading = null;
                 }
@@ -196,8 +197,10 @@ public static class TextFormatter
         var lower = sentence.ToLowerInvariant().Replace('ё', 'е');
         foreach (var name in new[] { "следующий пункт", "пункт", "item" })
         {
-            // Unlike headings, the separator is optional here, so "пункт молоко" yields "молоко".
-            if (!lower.StartsWith(name)) continue;
+            // Unlike headings, the separator is optional here, so "пункт молоко" yields "молоко";
+            // a longer word such as "пунктуация" is not an item command.
+            if (!lower.StartsWith(name)
+                || lower.Length > name.Length && char.IsLetterOrDigit(lower[name.Length])) continue;
             var rest = sentence.Substring(name.Length).TrimStart();
             if (rest.Length > 0 && ":,—–-".Contains(rest[0]))
                 rest = rest.Substring(1).Trim();

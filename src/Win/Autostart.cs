@@ -31,7 +31,7 @@ public static class Autostart
     {
         try
         {
-            var p = Process.Start(new ProcessStartInfo
+            using var p = Process.Start(new ProcessStartInfo
             {
                 FileName = "reg.exe",
                 Arguments = args,
