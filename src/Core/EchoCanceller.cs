@@ -58,9 +58,9 @@ public static class EchoCanceller
         if (count < LagMax || reference == null || reference.Length == 0)
             return (mic, info);
 
-        var float32 = new double[count];
+        var micScaled = new double[count];
         for (var i = 0; i < count; i++)
-            float32[i] = mic[i] / 32768.0;
+            micScaled[i] = mic[i] / 32768.0;
 
         // Reference array starts 256 ms before microphone sample 0
         var hist = new double[Hist + count];
@@ -100,15 +100,15 @@ public static class EchoCanceller
             // The last block always extends to the end and may be longer than Block.
             var end = index == blocks.Count - 1 ? count : Math.Min(count, start + Block);
             var n = end - start;
-            var process = new double[n];
-            Array.Copy(float32, start, process, 0, n);
-            var (lag, peak) = CoarseLag(float32, hist, start, n, lagMin, workspace);
+            var samples = new double[n];
+            Array.Copy(micScaled, start, samples, 0, n);
+            var (lag, peak) = CoarseLag(micScaled, hist, start, n, lagMin, workspace);
             info.Peak = Math.Max(info.Peak, peak);
             // Peak is the correlation peak over its RMS. Below 6, no delay is trusted and the
             // block passes through.
             if (peak >= 6)
             {
-                if (LoopRho(float32, hist, start, n, lag) > 0.8)
+                if (LoopRho(micScaled, hist, start, n, lag) > 0.8)
                 {
                     // Microphone is a near copy of the playback: leave the recording untouched
                     info.Loop = true;
@@ -116,13 +116,13 @@ public static class EchoCanceller
                     info.ElapsedMs = (int)stopwatch.ElapsedMilliseconds;
                     return (mic, info);
                 }
-                var (ppm, fine) = Drift(float32, hist, start, n, lag, workspace);
+                var (ppm, fine) = Drift(micScaled, hist, start, n, lag, workspace);
                 info.LagMs.Add(fine / (Fs / 1000.0));
                 info.DriftPpm.Add(ppm * 1_000_000);
-                var result = CancelBlock(process, Align(hist, start, end, fine, ppm), workspace);
+                var result = CancelBlock(samples, Align(hist, start, end, fine, ppm), workspace);
                 if (result != null)
                 {
-                    process = result;
+                    samples = result;
                     info.Blocks++;
                 }
             }
@@ -134,7 +134,7 @@ public static class EchoCanceller
                 // neighbour's fade-out sum to exactly 1 at every sample.
                 if (index > 0 && i < Overlap) weight = (i + 0.5) / Overlap;
                 if (index < blocks.Count - 1 && i >= n - Overlap) weight = 1 - (i - (n - Overlap) + 0.5) / Overlap;
-                blended[start + i] += process[i] * weight;
+                blended[start + i] += samples[i] * weight;
             }
         }
         info.ElapsedMs = (int)stopwatch.ElapsedMilliseconds;
@@ -143,15 +143,15 @@ public static class EchoCanceller
         if (info.Blocks == 0)
             return (mic, info);
 
-        var result2 = new short[count];
+        var output = new short[count];
         for (var i = 0; i < count; i++)
         {
             // Rounds half to even, then clamps to the 16-bit range.
             var value = Math.Round(blended[i] * 32768.0, MidpointRounding.ToEven);
-            result2[i] = (short)Math.Max(-32768, Math.Min(32767, value));
+            output[i] = (short)Math.Max(-32768, Math.Min(32767, value));
         }
         info.ElapsedMs = (int)stopwatch.ElapsedMilliseconds;
-        return (result2, info);
+        return (output, info);
     }
 
     // Offset is where the reference starts relative to microphone sample zero: negative when the
@@ -274,48 +274,48 @@ public static class EchoCanceller
     // the peak; the returned strength is the peak over the correlation's RMS.
     private static (int Lag, double Peak) CoarseLag(double[] mic, double[] rh, int s, int n, int lagMin, Workspace ws)
     {
-        var maxLen = 65536;
+        var len = 65536;
         double[] accRe, accIm;
-        var shared = Hist + s;
+        var refStart = Hist + s;
         // Short block in one go; otherwise only windows where the reference is active
-        if (n < maxLen)
+        if (n < len)
         {
-            if (!Active(rh, shared, n))
+            if (!Active(rh, refStart, n))
                 return (0, 0);
-            maxLen = 1;
-            while (maxLen < 2 * n) maxLen <<= 1;
-            accRe = new double[maxLen / 2 + 1]; accIm = new double[maxLen / 2 + 1];
-            AddPhat(mic, s, rh, shared, n, maxLen, null, ws, accRe, accIm);
+            len = 1;
+            while (len < 2 * n) len <<= 1;
+            accRe = new double[len / 2 + 1]; accIm = new double[len / 2 + 1];
+            AddPhat(mic, s, rh, refStart, n, len, null, ws, accRe, accIm);
         }
         else
         {
-            accRe = new double[maxLen / 2 + 1]; accIm = new double[maxLen / 2 + 1];
-            var hann = ws.Hann(maxLen);
+            accRe = new double[len / 2 + 1]; accIm = new double[len / 2 + 1];
+            var hann = ws.Hann(len);
             int count = 0;
             // Windows of 65536 samples at a 32768 hop. Inactive reference windows are skipped, and
             // at most three windows are summed.
-            for (var start = 0; start + maxLen <= n && count < 3; start += maxLen / 2)
+            for (var start = 0; start + len <= n && count < 3; start += len / 2)
             {
-                if (!Active(rh, shared + start, maxLen))
+                if (!Active(rh, refStart + start, len))
                     continue;
-                AddPhat(mic, s + start, rh, shared + start, maxLen, maxLen, hann, ws, accRe, accIm);
+                AddPhat(mic, s + start, rh, refStart + start, len, len, hann, ws, accRe, accIm);
                 count++;
             }
             if (count == 0)
                 return (0, 0);
         }
-        var corr = Correlation(accRe, accIm, maxLen, ws);
+        var corr = Correlation(accRe, accIm, len, ws);
         // The search range is limited to half the block either side, and to LagMax (500 ms) ahead.
         var minLag = Math.Max(lagMin, -(n / 2));
         var maxLag = Math.Min(LagMax, n / 2);
         var peak = double.NegativeInfinity;
         for (var i = minLag; i <= maxLag; i++)
-            peak = Math.Max(peak, corr[((i % maxLen) + maxLen) % maxLen]);
+            peak = Math.Max(peak, corr[((i % len) + len) % len]);
         int best = minLag;
         // The earliest lag reaching 70% of the peak wins, so a later but stronger arrival does not
         // replace an earlier strong one.
         for (var i = minLag; i <= maxLag; i++)
-            if (corr[((i % maxLen) + maxLen) % maxLen] >= 0.7 * peak)
+            if (corr[((i % len) + len) % len] >= 0.7 * peak)
             {
                 best = i;
                 break;
@@ -441,16 +441,16 @@ public static class EchoCanceller
         var ext = new double[Ext + count];
         if (b == 0)
         {
-            var ceil = (int)Math.Round(lag, MidpointRounding.ToEven);
+            var rounded = (int)Math.Round(lag, MidpointRounding.ToEven);
             // offset = lag - 64 makes the reference run 64 samples ahead of the estimated delay.
             // ext[i] holds block time i - Ext.
-            var offset = ceil - GuardSamples;
+            var offset = rounded - GuardSamples;
             var index = Hist + s - Ext - offset;
-            var base2 = 0;
-            if (index < 0) { base2 = -index; index = 0; }
-            var copy = Math.Min(rh.Length - index, Ext + count - base2);
+            var dest = 0;
+            if (index < 0) { dest = -index; index = 0; }
+            var copy = Math.Min(rh.Length - index, Ext + count - dest);
             for (var i = 0; i < copy; i++)
-                ext[base2 + i] = rh[index + i];
+                ext[dest + i] = rh[index + i];
             return ext;
         }
         var mid = count / 2.0;
@@ -535,9 +535,9 @@ public static class EchoCanceller
         // up with microphone frame i. Tap j reads frame i - j, which is the current frame and the
         // seven before it.
         var m0 = k * T; var r0 = k * (T + Taps - 1) + Taps - 1;
-        var w8 = new double[Taps * Taps];
-        var x8 = new double[Taps * Taps];
-        var lowRe = new double[Taps]; var lowIm = new double[Taps];
+        var aRe = new double[Taps * Taps];
+        var aIm = new double[Taps * Taps];
+        var vRe = new double[Taps]; var vIm = new double[Taps];
         var lowerRe = new double[Taps * Taps]; var lowerIm = new double[Taps * Taps];
         var bRe = new double[Taps]; var bIm = new double[Taps];
         var zRe = new double[Taps]; var zIm = new double[Taps];
@@ -545,9 +545,9 @@ public static class EchoCanceller
         // Three passes of iteratively reweighted least squares. Only the first two update the
         // weights, so w leaves this method holding the weights from the second pass, and
         // CancelBlock's band gains use them.
-        for (var say = 0; say < 3; say++)
+        for (var pass = 0; pass < 3; pass++)
         {
-            Array.Clear(w8); Array.Clear(x8); Array.Clear(bRe); Array.Clear(bIm);
+            Array.Clear(aRe); Array.Clear(aIm); Array.Clear(bRe); Array.Clear(bIm);
             for (var i = 0; i < T; i++)
             {
                 var wt = w[m0 + i];
@@ -560,45 +560,45 @@ public static class EchoCanceller
                     for (var l = j; l < Taps; l++)
                     {
                         var qr = rRe[r0 + i - l]; var qi = rIm[r0 + i - l];
-                        w8[j * Taps + l] += pr * qr - pi * qi;
-                        x8[j * Taps + l] += pr * qi + pi * qr;
+                        aRe[j * Taps + l] += pr * qr - pi * qi;
+                        aIm[j * Taps + l] += pr * qi + pi * qr;
                     }
                 }
             }
             double trace = 0;
-            for (var i = 0; i < Taps; i++) trace += w8[i * Taps + i];
+            for (var i = 0; i < Taps; i++) trace += aRe[i * Taps + i];
             // Ridge of 0.1% of the mean diagonal, plus a tiny constant so an all-silent bin still
             // has a positive diagonal.
             var eps = 1e-3 * trace / Taps + 1e-12;
-            for (var i = 0; i < Taps; i++) { w8[i * Taps + i] += eps; x8[i * Taps + i] = 0; }// Hermitian: imaginary diagonal is zero
+            for (var i = 0; i < Taps; i++) { aRe[i * Taps + i] += eps; aIm[i * Taps + i] = 0; }// Hermitian: imaginary diagonal is zero
             for (var i = 0; i < Taps; i++)
             {
                 for (var j = i + 1; j < Taps; j++)
                 {
-                    w8[j * Taps + i] = w8[i * Taps + j];
-                    x8[j * Taps + i] = -x8[i * Taps + j];
+                    aRe[j * Taps + i] = aRe[i * Taps + j];
+                    aIm[j * Taps + i] = -aIm[i * Taps + j];
                 }
             }
             bool ok = true;
             for (var i = 0; i < Taps; i++)
             {
-                var zr = w8[i * Taps + i];
+                var diag = aRe[i * Taps + i];
                 for (var j = 0; j < i; j++)
-                    zr -= lowerRe[i * Taps + j] * lowerRe[i * Taps + j] + lowerIm[i * Taps + j] * lowerIm[i * Taps + j];
+                    diag -= lowerRe[i * Taps + j] * lowerRe[i * Taps + j] + lowerIm[i * Taps + j] * lowerIm[i * Taps + j];
                 // A non-positive pivot means the Cholesky factorisation failed. The filter is then
                 // zeroed, so this bin's echo estimate is zero and its error equals the microphone.
-                if (zr <= 0) { ok = false; break; }
-                var root = Math.Sqrt(zr);
+                if (diag <= 0) { ok = false; break; }
+                var root = Math.Sqrt(diag);
                 lowerRe[i * Taps + i] = root; lowerIm[i * Taps + i] = 0;
                 for (var j = i + 1; j < Taps; j++)
                 {
-                    var zrr = w8[j * Taps + i]; var zii = x8[j * Taps + i];
+                    var offRe = aRe[j * Taps + i]; var offIm = aIm[j * Taps + i];
                     for (var l = 0; l < i; l++)
                     {
-                        zrr -= lowerRe[j * Taps + l] * lowerRe[i * Taps + l] + lowerIm[j * Taps + l] * lowerIm[i * Taps + l];
-                        zii -= lowerIm[j * Taps + l] * lowerRe[i * Taps + l] - lowerRe[j * Taps + l] * lowerIm[i * Taps + l];
+                        offRe -= lowerRe[j * Taps + l] * lowerRe[i * Taps + l] + lowerIm[j * Taps + l] * lowerIm[i * Taps + l];
+                        offIm -= lowerIm[j * Taps + l] * lowerRe[i * Taps + l] - lowerRe[j * Taps + l] * lowerIm[i * Taps + l];
                     }
-                    lowerRe[j * Taps + i] = zrr / root; lowerIm[j * Taps + i] = zii / root;
+                    lowerRe[j * Taps + i] = offRe / root; lowerIm[j * Taps + i] = offIm / root;
                 }
             }
             if (ok)
@@ -608,14 +608,14 @@ public static class EchoCanceller
                     var yr = bRe[i]; var yi = bIm[i];
                     for (var j = 0; j < i; j++)
                     {
-                        yr -= lowerRe[i * Taps + j] * lowRe[j] - lowerIm[i * Taps + j] * lowIm[j];
-                        yi -= lowerRe[i * Taps + j] * lowIm[j] + lowerIm[i * Taps + j] * lowRe[j];
+                        yr -= lowerRe[i * Taps + j] * vRe[j] - lowerIm[i * Taps + j] * vIm[j];
+                        yi -= lowerRe[i * Taps + j] * vIm[j] + lowerIm[i * Taps + j] * vRe[j];
                     }
-                    lowRe[i] = yr / lowerRe[i * Taps + i]; lowIm[i] = yi / lowerRe[i * Taps + i];
+                    vRe[i] = yr / lowerRe[i * Taps + i]; vIm[i] = yi / lowerRe[i * Taps + i];
                 }
                 for (var i = Taps - 1; i >= 0; i--)
                 {
-                    var yr = lowRe[i]; var yi = lowIm[i];
+                    var yr = vRe[i]; var yi = vIm[i];
                     for (var j = i + 1; j < Taps; j++)
                     {
                         yr -= lowerRe[j * Taps + i] * zRe[j] + lowerIm[j * Taps + i] * zIm[j];
@@ -633,14 +633,14 @@ public static class EchoCanceller
                 double rr = 0, ri = 0;
                 for (var j = 0; j < Taps; j++)
                 {
-                    var rrr = rRe[r0 + i - j]; var rii = rIm[r0 + i - j];
-                    rr += rrr * zRe[j] - rii * zIm[j];
-                    ri += rrr * zIm[j] + rii * zRe[j];
+                    var qr = rRe[r0 + i - j]; var qi = rIm[r0 + i - j];
+                    rr += qr * zRe[j] - qi * zIm[j];
+                    ri += qr * zIm[j] + qi * zRe[j];
                 }
                 yRe[m0 + i] = rr; yIm[m0 + i] = ri;
                 eRe[m0 + i] = mRe[m0 + i] - rr; eIm[m0 + i] = mIm[m0 + i] - ri;
             }
-            if (say < 2)
+            if (pass < 2)
             {
                 double total = 0;
                 for (var i = 0; i < T; i++)
@@ -675,11 +675,11 @@ public static class EchoCanceller
     {
         var count = mic.Length;
         var pad = 3 * Hop;
-        var across = pad + count + Size;
-        // Pads so that (across - Size) is a multiple of Hop. For 320000 samples: 768 + 320000 +
+        var padded = pad + count + Size;
+        // Pads so that (padded - Size) is a multiple of Hop. For 320000 samples: 768 + 320000 +
         // 1024 = 321792, already aligned, so T = 1 + 320768 / 256 = 1254 frames.
-        across += (Hop - (across - Size) % Hop) % Hop;   // Whole number of hops so synthesis covers the block
-        var T = 1 + (across - Size) / Hop;
+        padded += (Hop - (padded - Size) % Hop) % Hop;   // Whole number of hops so synthesis covers the block
+        var T = 1 + (padded - Size) / Hop;
         var frames = T + Taps - 1;
         var mRe = new double[Bins * T]; var mIm = new double[Bins * T];
         var rRe = new double[Bins * frames]; var rIm = new double[Bins * frames];
@@ -691,15 +691,14 @@ public static class EchoCanceller
         // Safe in parallel because each bin writes only its own k * T slice of w, y and e.
         Parallel.For(0, Bins, k => FitBin(k, T, mRe, mIm, rRe, rIm, w, yRe, yIm, eRe, eIm));
         // Per band, a complex gain between microphone and filter output, smoothed over 63 frames
-        var fq = new double[63];
-        double fqs = 0;
+        var gainWin = new double[63];
+        double gainWinSum = 0;
         // Normalised 63-tap Hann, about 1 s at the 16 ms hop.
-        for (var i = 0; i < 63; i++) { fq[i] = 0.5 - 0.5 * Math.Cos(2 * Math.PI * (i + 1) / 64); fqs += fq[i]; }
-        for (var i = 0; i < 63; i++) fq[i] /= fqs;
-        var bands = BandEdges;
-        for (var bnd = 0; bnd < bands.Length - 1; bnd++)
+        for (var i = 0; i < 63; i++) { gainWin[i] = 0.5 - 0.5 * Math.Cos(2 * Math.PI * (i + 1) / 64); gainWinSum += gainWin[i]; }
+        for (var i = 0; i < 63; i++) gainWin[i] /= gainWinSum;
+        for (var bnd = 0; bnd < BandEdges.Length - 1; bnd++)
         {
-            int f0 = bands[bnd], f1 = bands[bnd + 1];
+            int f0 = BandEdges[bnd], f1 = BandEdges[bnd + 1];
             var dr = new double[T]; var pr = new double[T]; var xx = new double[T];
             for (var k = f0; k < f1; k++)
             {
@@ -717,7 +716,7 @@ public static class EchoCanceller
             // A floor of 5% of the band's mean filter power biases the gain toward 1 where the
             // filter output is weak.
             floorBand = 0.05 * floorBand / T;
-            var drz = ConvSame(dr, fq); var prz = ConvSame(pr, fq); var xxz = ConvSame(xx, fq);
+            var drz = ConvSame(dr, gainWin); var prz = ConvSame(pr, gainWin); var xxz = ConvSame(xx, gainWin);
             for (var i = 0; i < T; i++)
             {
                 var den = xxz[i] + floorBand + 1e-30;
@@ -741,19 +740,19 @@ public static class EchoCanceller
             }
         }
         // Microphone and residual power over bins 4-255
-        var spec = 0.0; var res2 = 0.0;
+        var micPower = 0.0; var residPower = 0.0;
         // Bins 4..255 span about 62-3984 Hz at 15.625 Hz per bin.
         for (var k = 4; k < Hop; k++)
         {
             var k0 = k * T;
             for (var i = 0; i < T; i++)
             {
-                spec += mRe[k0 + i] * mRe[k0 + i] + mIm[k0 + i] * mIm[k0 + i];
-                res2 += eRe[k0 + i] * eRe[k0 + i] + eIm[k0 + i] * eIm[k0 + i];
+                micPower += mRe[k0 + i] * mRe[k0 + i] + mIm[k0 + i] * mIm[k0 + i];
+                residPower += eRe[k0 + i] * eRe[k0 + i] + eIm[k0 + i] * eIm[k0 + i];
             }
         }
         // Requires at least a 3% power reduction, or 16/T for short blocks; at T = 200 that is 8%.
-        if (res2 > (1 - Math.Max(0.03, 16.0 / T)) * spec)
+        if (residPower > (1 - Math.Max(0.03, 16.0 / T)) * micPower)
             return null;   // The filter removed too little: pass the microphone through
         var g = new double[Bins];
         var y2 = new double[T]; var ysort = new double[T]; var leak = new double[T];
@@ -777,44 +776,43 @@ public static class EchoCanceller
             Array.Sort(leak, 0, n);
             // 30th percentile of the residual-to-echo ratio, scaled by 2.8. It is then smoothed
             // over 5 bins and capped at 1.
-            var measured = Percentile(leak, n, 30) * 2.8;
-            g[k] = measured;
+            g[k] = Percentile(leak, n, 30) * 2.8;
         }
         g = ConvSame(g, [0.2, 0.2, 0.2, 0.2, 0.2]);
         for (var i = 0; i < Bins; i++) g[i] = Math.Min(g[i], 1);
         // Per-frame speech mask from residual power against the expected leak and a noise floor
-        var resid = new double[T]; var mic2 = new double[T];
+        var resid = new double[T]; var expected = new double[T];
         for (var k = 4; k < Hop; k++)
         {
             var k0 = k * T;
             for (var m = 0; m < T; m++)
             {
                 resid[m] += eRe[k0 + m] * eRe[k0 + m] + eIm[k0 + m] * eIm[k0 + m];
-                mic2[m] += g[k] * (yRe[k0 + m] * yRe[k0 + m] + yIm[k0 + m] * yIm[k0 + m]);
+                expected[m] += g[k] * (yRe[k0 + m] * yRe[k0 + m] + yIm[k0 + m] * yIm[k0 + m]);
             }
         }
         Array.Copy(resid, ysort, T); Array.Sort(ysort);
         double floor = Percentile(ysort, T, 10);
         var mask = new double[T];
         for (var m = 0; m < T; m++)
-            mask[m] = resid[m] < 2 * mic2[m] + floor && mic2[m] > 0.5 * floor ? 0 : 1;
+            mask[m] = resid[m] < 2 * expected[m] + floor && expected[m] > 0.5 * floor ? 0 : 1;
         var widened = ConvSame(mask, Ones(17));
         var finer = ConvSame(mask, Ones(5));
         // A frame stays marked only if at least 3 of the 5 around it are.
         for (var m = 0; m < T; m++) finer[m] = finer[m] >= 3 ? 1 : 0;
-        var rounded = ConvSame(finer, Ones(21));
+        var finerWide = ConvSame(finer, Ones(21));
         var speech = new double[T];
         for (var m = 0; m < T; m++)
-            speech[m] = widened[m] > 0 && rounded[m] > 0 || mic2[m] <= 0.5 * floor ? 1 : 0.1;
+            speech[m] = widened[m] > 0 && finerWide[m] > 0 || expected[m] <= 0.5 * floor ? 1 : 0.1;
         // Smooth the mask over 7 frames
-        var wtfq = new double[7];
-        double wtfs = 0;
-        for (var i = 0; i < 7; i++) { wtfq[i] = 0.5 - 0.5 * Math.Cos(2 * Math.PI * (i + 1) / 8); wtfs += wtfq[i]; }
-        for (var i = 0; i < 7; i++) wtfq[i] /= wtfs;
-        speech = ConvSame(speech, wtfq);
+        var maskWin = new double[7];
+        double maskWinSum = 0;
+        for (var i = 0; i < 7; i++) { maskWin[i] = 0.5 - 0.5 * Math.Cos(2 * Math.PI * (i + 1) / 8); maskWinSum += maskWin[i]; }
+        for (var i = 0; i < 7; i++) maskWin[i] /= maskWinSum;
+        speech = ConvSame(speech, maskWin);
         var fft = ws.GetFft(Size);
         var window = ws.Window;
-        var across2 = new double[across];
+        var output = new double[padded];
         var re = new double[Size]; var im = new double[Size];
         var norm = 1.0 / Size;
         for (var m = 0; m < T; m++)
@@ -822,23 +820,23 @@ public static class EchoCanceller
             for (var k = 0; k < Bins; k++)
             {
                 var kk = k * T + m;
-                var dr = yRe[kk] * yRe[kk] + yIm[kk] * yIm[kk];
-                var dn = eRe[kk] * eRe[kk] + eIm[kk] * eIm[kk];
+                var echoPow = yRe[kk] * yRe[kk] + yIm[kk] * yIm[kk];
+                var residPow = eRe[kk] * eRe[kk] + eIm[kk] * eIm[kk];
                 // Per-bin gain 1 - 2 g * echo / residual, floored at 0.1 and scaled by the frame's
                 // speech mask.
-                var gg = Math.Max(1 - 2 * g[k] * dr / (dn + 1e-30), 0.1) * speech[m];
-                re[k] = eRe[kk] * gg; im[k] = eIm[kk] * gg;
+                var gain = Math.Max(1 - 2 * g[k] * echoPow / (residPow + 1e-30), 0.1) * speech[m];
+                re[k] = eRe[kk] * gain; im[k] = eIm[kk] * gain;
             }
             // Mirrors bins 1..511 to make the spectrum Hermitian, so the inverse is real.
             for (var k = 1; k < Size - Bins + 1; k++) { re[Size - k] = re[k]; im[Size - k] = -im[k]; }
             fft.Transform(re, im, true);
             var start = m * Hop;
-            for (var i = 0; i < Size; i++) across2[start + i] += re[i] * norm * window[i];
+            for (var i = 0; i < Size; i++) output[start + i] += re[i] * norm * window[i];
         }
         var result = new double[count];
         // Sqrt-Hann analysis times synthesis gives Hann, which sums to 2 at a quarter-length hop,
         // hence the 0.5. The offset of pad removes the leading padding.
-        for (var i = 0; i < count; i++) result[i] = across2[pad + i] * 0.5;
+        for (var i = 0; i < count; i++) result[i] = output[pad + i] * 0.5;
         return result;
     }
 
