@@ -28,7 +28,7 @@ public sealed class EulaWindow : Window
 
         var text = new TextBlock
         {
-            Text = Text, TextWrapping = Avalonia.Media.TextWrapping.Wrap, FontSize = 13,
+            Text = Text, TextWrapping = TextWrapping.Wrap, FontSize = 13,
             Margin = new Thickness(20),
         };
         var scroll = new ScrollViewer { Content = text };
@@ -55,7 +55,7 @@ public sealed class EulaWindow : Window
             {
                 Content = "Принимаю", Padding = new Thickness(26, 6),
                 Background = new SolidColorBrush(Color.FromRgb(0x1E, 0x40, 0xAF)),
-                Foreground = Avalonia.Media.Brushes.White,
+                Foreground = Brushes.White,
             };
             accept.Click += (_, __) =>
             {

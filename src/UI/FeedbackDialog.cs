@@ -39,7 +39,7 @@ public sealed class FeedbackDialog : Window
         var text = new TextBox
         {
             AcceptsReturn = true,
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+            TextWrapping = TextWrapping.Wrap,
             Height = 150,
             Watermark = "Что случилось или чего не хватает? Чем подробнее — тем быстрее разберёмся.",
         };
@@ -50,7 +50,7 @@ public sealed class FeedbackDialog : Window
         var contactNote = new TextBlock
         {
             Text = "Если оставите контакт, мы сможем связаться с вами и уточнить детали проблемы. Без контакта ответить будет некуда — сообщение придёт анонимно.",
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+            TextWrapping = TextWrapping.Wrap,
             FontSize = 11.5,
             Foreground = new SolidColorBrush(Color.FromRgb(0x55, 0x55, 0x55)),
             Margin = new Thickness(0, -6, 0, 0),
@@ -60,7 +60,7 @@ public sealed class FeedbackDialog : Window
             Content = new TextBlock
             {
                 Text = "Я прочитал(а) политику конфиденциальности (feedback.example/privacy) и соглашаюсь на обработку персональных данных",
-                TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                TextWrapping = TextWrapping.Wrap,
                 FontSize = 11.5,
             },
         };
@@ -70,7 +70,7 @@ public sealed class FeedbackDialog : Window
             Content = new TextBlock
             {
                 Text = "Приложить сведения о системе и состоянии программы: версия, модель, микрофон, клавиши, настройки и последние строки журнала (помогает чинить)",
-                TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                TextWrapping = TextWrapping.Wrap,
                 FontSize = 11.5,
             },
         };
@@ -91,15 +91,15 @@ public sealed class FeedbackDialog : Window
                 Content = new TextBox
                 {
                     Text = Diagnostics.Report() + "\n\n── журнал (хвост)\n" + Diagnostics.LogTail(60, 8000),
-                    IsReadOnly = true, AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-                    FontFamily = new Avalonia.Media.FontFamily("Consolas, Courier New, monospace"),
+                    IsReadOnly = true, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap,
+                    FontFamily = new FontFamily("Consolas, Courier New, monospace"),
                     FontSize = 11.5, Margin = new Thickness(12),
                 },
             };
             win.Show(this);
         };
 
-        var status = new TextBlock { FontSize = 12, Foreground = new SolidColorBrush(Color.FromRgb(0xC0, 0x45, 0x45)), TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        var status = new TextBlock { FontSize = 12, Foreground = new SolidColorBrush(Color.FromRgb(0xC0, 0x45, 0x45)), TextWrapping = TextWrapping.Wrap };
         // Stays hidden until a validation or sending error puts text into it.
         status.IsVisible = false;
 
@@ -110,7 +110,7 @@ public sealed class FeedbackDialog : Window
         {
             Content = "Отправить", Padding = new Thickness(22, 5),
             Background = new SolidColorBrush(Color.FromRgb(0x25, 0x63, 0xEB)),
-            Foreground = Avalonia.Media.Brushes.White,
+            Foreground = Brushes.White,
         };
         send.Click += async (_, __) =>
         {
@@ -144,8 +144,8 @@ public sealed class FeedbackDialog : Window
                     ["meta"] = (meta.IsChecked ?? false) ? new[]
                     {
                         ("app", "shepot-win"),
-                        ("version", "1.4.0"),
-                        ("build", 7.ToString()),
+                        ("version", App.Version),
+                        ("build", App.Build.ToString()),
                         ("os", Environment.OSVersion.ToString()),
                         ("extra", "модель: " + Settings.Shared.ModelId),
                         ("diag", Diagnostics.Report()),

@@ -46,7 +46,7 @@ namespace Shepot.UI
             // _dotScale is a field initializer, so it already exists when the constructor body
             // runs; the dot's pulse and ApplyStyle both change this same instance.
             _dot = new Ellipse { Width = 10, Height = 10, Fill = RecBrush, VerticalAlignment = VerticalAlignment.Center, RenderTransform = _dotScale, RenderTransformOrigin = RelativePoint.Center };
-            _status = new TextBlock { Foreground = Brushes.White, FontSize = 14, VerticalAlignment = VerticalAlignment.Center, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, MaxWidth = 300 };
+            _status = new TextBlock { Foreground = Brushes.White, FontSize = 14, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 300 };
             _timer = new TextBlock { Foreground = new SolidColorBrush(Color.FromArgb(0xB0, 0xFF, 0xFF, 0xFF)), FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center };
             _levelFill = new Border { Background = new SolidColorBrush(Color.FromRgb(0x4C, 0xC2, 0x66)), CornerRadius = new CornerRadius(2), Width = 0, Height = 4, HorizontalAlignment = HorizontalAlignment.Left };
             _levelTrack = new Border { Background = new SolidColorBrush(Color.FromArgb(0x50, 0xFF, 0xFF, 0xFF)), CornerRadius = new CornerRadius(2), Width = 70, Height = 4, VerticalAlignment = VerticalAlignment.Center, Child = _levelFill };
@@ -70,8 +70,7 @@ namespace Shepot.UI
             stack.Children.Add(_buttons);
 
             _shell = new Border { Background = new SolidColorBrush(Color.FromArgb(0xE8, 0x1E, 0x1E, 0x28)), CornerRadius = new CornerRadius(16), Padding = new Thickness(18, 8), Child = stack };
-            var shell = _shell;
-            shell.PointerPressed += delegate
+            _shell.PointerPressed += delegate
             {
                 // In compact styles a real recording has no visible "Done" button, so a click
                 // anywhere on the plate acts as Done. A transient preview is excluded so a click
@@ -87,7 +86,7 @@ namespace Shepot.UI
                 var tap = _onTap; if (tap == null) return;
                 _onTap = null; Hide(); tap();
             };
-            Content = shell;
+            Content = _shell;
             Opened += delegate { MakeNoActivate(); PositionBottomCenter(); };
         }
 
@@ -354,7 +353,7 @@ namespace Shepot.UI
         public void Snapshot(string path)
         {
             using var rtb = new Avalonia.Media.Imaging.RenderTargetBitmap(
-                new PixelSize((int)Width, (int)Height), new Avalonia.Vector(96, 96));
+                new PixelSize((int)Width, (int)Height), new Vector(96, 96));
             rtb.Render(_shell);
             rtb.Save(path);
         }

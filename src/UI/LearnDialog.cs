@@ -14,7 +14,7 @@ public sealed class LearnDialog : Window
     /// </summary>
     private static LearnDialog? _open;
 
-    private LearnDialog(string? selectedText, System.Action<string, string> onSave)
+    private LearnDialog(string? selectedText, Action<string, string> onSave)
     {
         Title = "Выучить слово — Шёпот";
         Width = 480;
@@ -83,7 +83,7 @@ public sealed class LearnDialog : Window
 
     public static bool IsOpen => _open is not null;
 
-    public static void ShowSingle(string? selectedText, System.Action<string, string> onSave)
+    public static void ShowSingle(string? selectedText, Action<string, string> onSave)
     {
         if (_open is null)
         {

@@ -57,19 +57,18 @@ public sealed class MacroEditorWindow : Window
         _trigger = new TextBox { Watermark = "ключевая фраза (произносится отдельным предложением)" };
         _trigger.TextChanging += (_, _) => EditChanged(triggerChanged: true);
 
-        _body = new TextBox { AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Height = 232,
+        _body = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 232,
                               Watermark = "текст, который подставится вместо фразы" };
         _body.TextChanging += (_, _) => EditChanged(triggerChanged: false);
 
         _status = new TextBlock { FontSize = 11.5,
             Foreground = new SolidColorBrush(Color.FromRgb(0x77, 0x77, 0x80)),
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+            TextWrapping = TextWrapping.Wrap };
 
         var add = new Button { Content = "+ Добавить", Padding = new Thickness(12, 4) };
         add.Click += (_, _) =>
         {
-            var name = UniqueName();
-            _rows.Add(new Row { Trigger = name, Body = "" });
+            _rows.Add(new Row { Trigger = UniqueName(), Body = "" });
             // Selecting the new row loads it into the editors before focus moves to the trigger
             // box.
             _list.SelectedIndex = _rows.Count - 1;
@@ -105,7 +104,7 @@ public sealed class MacroEditorWindow : Window
         {
             Text = "Доступны подстановки {дата}, {дата_кратко}, {время}. "
                  + "Фраза срабатывает, когда произнесена целиком и отдельно.",
-            FontSize = 11.5, TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+            FontSize = 11.5, TextWrapping = TextWrapping.Wrap,
             Foreground = new SolidColorBrush(Color.FromRgb(0x77, 0x77, 0x80)),
         });
 

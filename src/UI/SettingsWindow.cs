@@ -173,7 +173,6 @@ public sealed class SettingsWindow : Window
         var how = Btn("Какую модель выбрать?", () => Msg.Show(
             "Модели распознавания",
             "GigaAM-v3 (Сбер) — рекомендуется: только русский, быстрая на обычном процессоре, ставит пунктуацию, не выдумывает титры на тишине.\n\nWhisper Turbo v3 — точнее на смешанной речи и терминах, но на процессоре без видеокарты заметно медленнее и требует больше памяти.\n\nWhisper Small / Medium — компромисс для слабых машин.\n\nМодели скачиваются один раз и лежат в %APPDATA%\\Shepot\\models."));
-        _models.SelectionChanged += (_, _) => { };
         var model = Page(_models,
             new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { use, download, delete, how } },
             _diskLabel,
@@ -340,7 +339,7 @@ public sealed class SettingsWindow : Window
         _ = _tabs.Items.Add(new TabItem { Header = "Форматирование", Content = format });
         _ = _tabs.Items.Add(new TabItem { Header = "Грамотная речь", Content = quality });
         _ = _tabs.Items.Add(new TabItem { Header = "Словарь", Content = dict });
-        Content = new Border { Padding = new Avalonia.Thickness(12), Child = _tabs };
+        Content = new Border { Padding = new Thickness(12), Child = _tabs };
 
         // Fills the controls once before first display. _loading keeps this from saving anything.
         Refresh();
@@ -367,8 +366,8 @@ public sealed class SettingsWindow : Window
         if (_instance?.Content is not Visual root) return;
         // The window's logical size at 96 DPI gives one pixel per unit. For example, 700×520
         // produces a 700×520 PNG.
-        var size = new Avalonia.PixelSize((int)_instance.Width, (int)_instance.Height);
-        using var bitmap = new Avalonia.Media.Imaging.RenderTargetBitmap(size, new Avalonia.Vector(96, 96));
+        var size = new PixelSize((int)_instance.Width, (int)_instance.Height);
+        using var bitmap = new Avalonia.Media.Imaging.RenderTargetBitmap(size, new Vector(96, 96));
         bitmap.Render(root);
         bitmap.Save(path);
     }
@@ -503,7 +502,7 @@ public sealed class SettingsWindow : Window
 
     static Button Btn(string title, Action click)
     {
-        var b = new Button { Content = title, Padding = new Avalonia.Thickness(14, 5) };
+        var b = new Button { Content = title, Padding = new Thickness(14, 5) };
         b.Click += (_, _) => click();
         return b;
     }
@@ -534,7 +533,7 @@ public sealed class SettingsWindow : Window
 
     static Control Page(params Control[] children)
     {
-        var panel = new StackPanel { Margin = new Avalonia.Thickness(18, 14), Spacing = 10 };
+        var panel = new StackPanel { Margin = new Thickness(18, 14), Spacing = 10 };
         foreach (var child in children) panel.Children.Add(child);
         return new ScrollViewer { Content = panel };
     }

@@ -49,14 +49,14 @@ public static class UpdateDialog
 
             w.Content = new StackPanel
             {
-                Margin = new Avalonia.Thickness(20), Spacing = 12,
+                Margin = new Thickness(20), Spacing = 12,
                 Children =
                 {
                     new TextBlock { Text = $"Доступно обновление: Шёпот {feed.Version}", FontSize = 16, FontWeight = FontWeight.Bold },
                     new TextBlock { Text = notes, TextWrapping = TextWrapping.Wrap },
                     new TextBlock
                     {
-                        Text = $"Текущая версия: {Shepot.Core.Updater.CurrentVersion}. "
+                        Text = $"Текущая версия: {Updater.CurrentVersion}. "
                              + "Программа скачает установщик, поставит новую версию без запроса прав администратора и запустится заново.",
                         TextWrapping = TextWrapping.Wrap, FontSize = 11.5,
                         Foreground = new SolidColorBrush(Color.FromRgb(119, 119, 128)),
