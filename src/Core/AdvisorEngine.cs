@@ -346,8 +346,8 @@ public sealed class AdvisorEngine
         string[] sounds = cat
             ? new[] { "мяу", "мур", "мяв", "мр-мяу", "мурр", "мя-а-ау" }
             : new[] { "гав", "тяф", "вуф", "аф", "р-гав", "гав-гав" };
-        var result = new System.Text.StringBuilder(text.Length);
-        var word = new System.Text.StringBuilder();
+        var result = new StringBuilder(text.Length);
+        var word = new StringBuilder();
         void FlushWord()
         {
             if (word.Length == 0) return;

@@ -125,16 +125,16 @@ public sealed class GigaAmEngine
     /// конец сегмента = таймкод последнего токена + 240 мс.</summary>
     public static List<SpeechSegment> Segments(List<string> tokens, List<double> timestamps, double gapMs = 600)
     {
-        var outp = new List<SpeechSegment>();
+        var segments = new List<SpeechSegment>();
         // Mismatched or empty lists give no segments rather than guessing an alignment.
-        if (tokens.Count != timestamps.Count || tokens.Count == 0) return outp;
+        if (tokens.Count != timestamps.Count || tokens.Count == 0) return segments;
         var current = new System.Text.StringBuilder();
         var currentStart = timestamps[0];
         void Flush(double endTs)
         {
             var t = current.ToString().Trim();
             if (t.Length > 0)
-                outp.Add(new SpeechSegment(t, (int)(currentStart * 1000), (int)(endTs * 1000), 0, 0));
+                segments.Add(new SpeechSegment(t, (int)(currentStart * 1000), (int)(endTs * 1000), 0, 0));
             current.Clear();
         }
         // Хвост после последнего токена сегмента.
@@ -158,6 +158,6 @@ public sealed class GigaAmEngine
         }
         // The trailing segment is always flushed; whitespace-only text is dropped inside Flush.
         Flush(prevTs + PadMs / 1000);
-        return outp;
+        return segments;
     }
 }

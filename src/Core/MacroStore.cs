@@ -23,8 +23,8 @@ public static class MacroStore
     /// </summary>
     public static void EnsureFile()
     {
-        if (System.IO.File.Exists(Paths.MacrosFile)) return;
-        System.IO.File.WriteAllText(Paths.MacrosFile, DefaultJson);
+        if (File.Exists(Paths.MacrosFile)) return;
+        File.WriteAllText(Paths.MacrosFile, DefaultJson);
     }
 
     /// <summary>Сырой словарь (ключ — фраза-триггер, значение — блок).</summary>
@@ -34,7 +34,7 @@ public static class MacroStore
         try
         {
             var dict = JsonSerializer.Deserialize<Dictionary<string, string>>(
-                System.IO.File.ReadAllText(Paths.MacrosFile));
+                File.ReadAllText(Paths.MacrosFile));
             // A JSON "null" file yields an empty dictionary instead of null.
             return dict ?? new();
         }
@@ -50,7 +50,7 @@ public static class MacroStore
         try
         {
             var opt = new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
-            System.IO.File.WriteAllText(Paths.MacrosFile, JsonSerializer.Serialize(macros, opt));
+            File.WriteAllText(Paths.MacrosFile, JsonSerializer.Serialize(macros, opt));
             return true;
         }
         catch (Exception ex)
@@ -68,17 +68,17 @@ public static class MacroStore
         try
         {
             var dict = JsonSerializer.Deserialize<Dictionary<string, string>>(
-                System.IO.File.ReadAllText(Paths.MacrosFile));
-            var outp = new Dictionary<string, string>();
-            if (dict == null) return outp;
+                File.ReadAllText(Paths.MacrosFile));
+            var normalized = new Dictionary<string, string>();
+            if (dict == null) return normalized;
             foreach (var (key, value) in dict)
             {
                 // Keys are normalized like dictation so a spoken phrase matches regardless of case
                 // and punctuation; two keys that normalize the same keep the later value.
                 var nk = TextFormatter.Normalize(key);
-                if (nk.Length > 0) outp[nk] = value;
+                if (nk.Length > 0) normalized[nk] = value;
             }
-            return outp;
+            return normalized;
         }
         catch
         {

@@ -73,18 +73,18 @@ public sealed class ModelManager
         _http = new HttpClient(new HttpClientHandler { UseProxy = true }) { Timeout = TimeSpan.FromHours(24) };
     }
 
-    public string PathFor(ModelInfo m) => System.IO.Path.Combine(Paths.Models, m.File);
+    public string PathFor(ModelInfo m) => Path.Combine(Paths.Models, m.File);
 
     /// <summary>Папка модели пользователя (загрузка кладёт файлы в models/&lt;id&gt;/)</summary>
-    public string UserDir(ModelInfo m) => System.IO.Path.Combine(Paths.Models, m.Id);
+    public string UserDir(ModelInfo m) => Path.Combine(Paths.Models, m.Id);
     /// <summary>Папка модели в комплекте приложения (models/&lt;id&gt;/ рядом с exe)</summary>
-    public string BundledDir(ModelInfo m) => System.IO.Path.Combine(Paths.AppDir, "models", m.Id);
+    public string BundledDir(ModelInfo m) => Path.Combine(Paths.AppDir, "models", m.Id);
 
     static bool Complete(string dir, ModelInfo m)
     {
         for (var i = 0; i < m.Files.Length; i++)
         {
-            var f = new System.IO.FileInfo(System.IO.Path.Combine(dir, m.Files[i]));
+            var f = new FileInfo(Path.Combine(dir, m.Files[i]));
             // A file counts as present only if larger than 80% of its listed size, e.g. 214.3 MB
             // needs over 171,440,000 bytes.
             if (!f.Exists || f.Length <= m.FileSizesMB[i] * 800_000) return false;
@@ -111,7 +111,7 @@ public sealed class ModelManager
     {
         if (m.Engine == EngineKind.Whisper)
         {
-            var f = new System.IO.FileInfo(PathFor(m));
+            var f = new FileInfo(PathFor(m));
             // Same 80% rule for Whisper: 574 MB needs over 459,200,000 bytes.
             return f.Exists && f.Length > m.SizeMB * 800_000L;
         }
@@ -140,7 +140,7 @@ public sealed class ModelManager
     {
         try
         {
-            if (m.Engine == EngineKind.Whisper) System.IO.File.Delete(PathFor(m));
+            if (m.Engine == EngineKind.Whisper) File.Delete(PathFor(m));
             else if (Directory.Exists(UserDir(m))) Directory.Delete(UserDir(m), recursive: true);
             Log.Info($"Модель {m.Id} удалена с диска");
         }
@@ -183,9 +183,9 @@ public sealed class ModelManager
             for (var i = 0; i < files.Length; i++)
             {
                 var dest = model.Engine == EngineKind.GigaAm
-                    ? System.IO.Path.Combine(UserDir(model), files[i])
+                    ? Path.Combine(UserDir(model), files[i])
                     : PathFor(model);
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(dest)!);
+                Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                 var w = doneWeight; var fileMB = sizes[i];
                 await DownloadOne(model, files[i], dest, fileMB, frac =>
                 {
@@ -253,11 +253,11 @@ public sealed class ModelManager
                         }
                     }
                 }
-                var info = new System.IO.FileInfo(tmp);
+                var info = new FileInfo(tmp);
                 if (info.Length <= fileMB * 800_000) { File.Delete(tmp); throw new Exception("файл модели неполный"); }
                 // File.Move does not overwrite, so the old file is deleted first.
                 File.Delete(dest); File.Move(tmp, dest);
-                Log.Info($"Модель {model.Id}: файл {System.IO.Path.GetFileName(dest)} загружен ({info.Length} байт)");
+                Log.Info($"Модель {model.Id}: файл {Path.GetFileName(dest)} загружен ({info.Length} байт)");
                 return;
             }
             catch (Exception ex)

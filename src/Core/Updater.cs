@@ -108,7 +108,7 @@ public sealed class Updater
             if (!resp.IsSuccessStatusCode) throw new Exception($"HTTP {(int)resp.StatusCode}");
             var feed = JsonSerializer.Deserialize<FeedInfo>(await resp.Content.ReadAsStringAsync(),
                 new JsonSerializerOptions { IncludeFields = true, PropertyNameCaseInsensitive = true });
-            if (feed == null || !System.Version.TryParse(feed.Version, out _) || string.IsNullOrEmpty(feed.Url))
+            if (feed == null || !Version.TryParse(feed.Version, out _) || string.IsNullOrEmpty(feed.Url))
                 throw new Exception("нет версии или адреса установщика");
             return feed;
         }
@@ -116,7 +116,7 @@ public sealed class Updater
     }
 
     // 1.4 and 1.4.0.0 count as 1.4.0: missing parts are zeros.
-    static bool Newer(string v) => Norm(System.Version.Parse(v)) > Norm(System.Version.Parse(CurrentVersion));
+    static bool Newer(string v) => Norm(Version.Parse(v)) > Norm(Version.Parse(CurrentVersion));
     static Version Norm(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
 
     /// <summary>Установщик — во временную папку через .part; имя без .part только у целого
