@@ -52,13 +52,13 @@ public static class AutoFormatter
             {
                 var p = merged[^1];
                 var closed = p.Text.Length > 0 && ".!?…:".Contains(p.Text[^1]);
-                // Despite the name, this is true when the next fragment starts with a capital; a
+                // This is true when the next fragment starts with a capital; a
                 // fragment starting lower-case continues the previous sentence.
-                var uLower = u.Text.Length == 0 || char.IsUpper(u.Text[0]);
+                var uUpper = u.Text.Length == 0 || char.IsUpper(u.Text[0]);
                 // Merging joins fragments the recognizer split mid-sentence: the previous one has
                 // no closing punctuation and the next starts lower-case. Reserved commands and
                 // macros are never merged, so they stay whole and still match exactly.
-                if (!p.Reserved && !u.Reserved && !closed && !uLower)
+                if (!p.Reserved && !u.Reserved && !closed && !uUpper)
                 {
                     p.Text += " " + u.Text;
                     p.EndMs = u.EndMs;
@@ -166,7 +166,7 @@ public static class AutoFormatter
         // so.
         if (numberRuns.Count == 0 && bullets.Count == 0 && headingIdx == null && !longPause) return null;
 
-        static string EnsureDot(string ok) => ok.Length > 0 && !".!?…:".Contains(ok[^1]) ? ok + "." : ok;
+        static string EnsureDot(string s) => s.Length > 0 && !".!?…:".Contains(s[^1]) ? s + "." : s;
         var lines = new List<string>();
         idx = 0;
         while (idx < merged.Count)

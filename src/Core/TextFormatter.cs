@@ -156,14 +156,14 @@ public static class TextFormatter
                     parts.Add(format == OutputFormat.Markdown
                         ? new string('#', h.Lvl) + " " + h.T : h.T);
                     break;
-                case BulletList d:
+                case BulletList b:
                     // Plain output marks bullets with an em dash.
                     var marker = format == OutputFormat.Markdown ? "- " : "— ";
-                    parts.Add(string.Join("\n", d.Items.Select(i => marker + i)));
+                    parts.Add(string.Join("\n", b.Items.Select(i => marker + i)));
                     break;
-                case NumberedList k:
+                case NumberedList n:
                     parts.Add(string.Join("\n",
-                        k.Items.Select((it, idx) => $"{idx + 1}. {it}")));
+                        n.Items.Select((it, idx) => $"{idx + 1}. {it}")));
                     break;
             }
         }

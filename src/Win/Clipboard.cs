@@ -25,7 +25,7 @@ public static class Clipboard
                 if (f is 2 or 3 or 9 or 14 or 0x80 or 0x82 or 0x83 or 0x8E or (>= 0x200 and <= 0x3FF)) continue;
                 // Windows lists the format really placed first, then those it converts it to; only
                 // the first of each family (text, image) is kept, the rest Windows synthesizes again.
-                int family = f is 1 or 7 or 13 ? 1 : f is 8 or 17 ? 2 : 0;
+                int family = f is 1 or 7 or CF_UNICODETEXT ? 1 : f is 8 or 17 ? 2 : 0;
                 if ((kept & family) != 0) continue;
                 var h = Native.GetClipboardData(f);
                 if (h == IntPtr.Zero) continue;
