@@ -58,16 +58,16 @@ public sealed class App : Application
             // Служебный режим снимка окна настроек.
             if (desktop.Args != null && desktop.Args.Contains("--settings"))
             {
-                var argsSS = desktop.Args;
+                var args = desktop.Args;
                 // OnExplicitShutdown means the process ends only through the timer below, whether
                 // or not a shot path was given.
                 desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
-                int sec = argsSS.Length > 1 && int.TryParse(argsSS[1], out var s) ? s : 0;
-                UI.SettingsWindow.OpenForShot(sec);
-                var shotAt = Array.IndexOf(argsSS, "--shot");
+                int tab = args.Length > 1 && int.TryParse(args[1], out var s) ? s : 0;
+                UI.SettingsWindow.OpenForShot(tab);
+                var shotAt = Array.IndexOf(args, "--shot");
                 DispatcherTimer.RunOnce(() =>
                 {
-                    try { if (shotAt >= 0 && shotAt + 1 < argsSS.Length) UI.SettingsWindow.Snapshot(argsSS[shotAt + 1]); }
+                    try { if (shotAt >= 0 && shotAt + 1 < args.Length) UI.SettingsWindow.Snapshot(args[shotAt + 1]); }
                     catch (Exception ex) { Console.Error.WriteLine("snapshot: " + ex.Message); }
                     desktop.Shutdown(0);
                 }, TimeSpan.FromMilliseconds(1200));
@@ -77,12 +77,12 @@ public sealed class App : Application
             // Служебный режим снимка плашки: хост не создаём вовсе — только само окно.
             if (desktop.Args != null && desktop.Args.Contains("--hud"))
             {
-                var argsSS = desktop.Args;
+                var args = desktop.Args;
                 // The HUD style is written into the shared settings for this process only. Missing
                 // arguments default to "full" and "rec".
-                Core.Settings.Shared.HudStyle = argsSS.Length > 1 ? argsSS[1] : "full";
+                Core.Settings.Shared.HudStyle = args.Length > 1 ? args[1] : "full";
                 var hud = new UI.HudWindow();
-                var mode = argsSS.Length > 2 ? argsSS[2] : "rec";
+                var mode = args.Length > 2 ? args[2] : "rec";
                 switch (mode)
                 {
                     case "busy": hud.ShowProcessing("Распознаю…"); break;
@@ -93,15 +93,15 @@ public sealed class App : Application
                         hud.UpdateTimer("0:07 · Enter — готово · Esc — отмена");
                         break;
                 }
-                var shotAt = Array.IndexOf(argsSS, "--shot");
+                var shotAt = Array.IndexOf(args, "--shot");
                 DispatcherTimer.RunOnce(() =>
                 {
                     try
                     {
                         Console.WriteLine($"hud {hud.Width}x{hud.Height}");
-                        if (shotAt >= 0 && shotAt + 1 < argsSS.Length) hud.Snapshot(argsSS[shotAt + 1]);
+                        if (shotAt >= 0 && shotAt + 1 < args.Length) hud.Snapshot(args[shotAt + 1]);
                     }
-                    catch (Exception ex) { System.Console.Error.WriteLine("snapshot: " + ex.Message); }
+                    catch (Exception ex) { Console.Error.WriteLine("snapshot: " + ex.Message); }
                     desktop.Shutdown(0);
                 }, TimeSpan.FromMilliseconds(1200));
                 base.OnFrameworkInitializationCompleted();
@@ -226,8 +226,7 @@ public sealed class App : Application
         // Первый запуск — экскурсия по окну, чтобы новый человек сразу понял, как всё устроено.
         if (UI.TourWindow.ShouldOffer)
         {
-            Action offer = () => UI.TourWindow.Open(initial: true);
-            DispatcherTimer.RunOnce(offer, TimeSpan.FromMilliseconds(600));
+            DispatcherTimer.RunOnce(() => UI.TourWindow.Open(initial: true), TimeSpan.FromMilliseconds(600));
         }
     }
 
@@ -257,8 +256,8 @@ public sealed class App : Application
         _tray = new TrayIcon { ToolTipText = "Шёпот — диктовка" };
         try
         {
-            var ico = System.IO.Path.Combine(Paths.AppDir, "Assets", "shepot.ico");
-            if (System.IO.File.Exists(ico))
+            var ico = Path.Combine(Paths.AppDir, "Assets", "shepot.ico");
+            if (File.Exists(ico))
                 _tray.Icon = new WindowIcon(ico);
         }
         catch { }
@@ -301,8 +300,7 @@ public sealed class App : Application
         // Progress and phase events can arrive before SetupTray has run.
         if (_tray == null) return;
         var menu = new NativeMenu();
-        var status = new NativeMenuItem(StatusLine()) { IsEnabled = false };
-        menu.Add(status);
+        menu.Add(new NativeMenuItem(StatusLine()) { IsEnabled = false });
         menu.Add(Item(_controller!.IsRecording ? "Остановить и распознать" : "Начать диктовку",
                       () => _controller.Toggle()));
         menu.Add(new NativeMenuItemSeparator());

@@ -33,18 +33,15 @@ namespace Shepot
         /// <summary>Диагностика буфера: подмена, возврат, случай «буфер был пустым», свой формат.</summary>
         private static int ClipTest(string report)
         {
-            Action<string> line = s => { Console.WriteLine(s); if (report != null) System.IO.File.AppendAllText(report, s + "\r\n"); };
+            Action<string> line = s => { Console.WriteLine(s); if (report != null) File.AppendAllText(report, s + "\r\n"); };
             int failed = 0;
             Action<string, bool> say = (what, ok) => { line((ok ? "ok   " : "FAIL ") + what); if (!ok) failed++; };
 
             if (!OperatingSystem.IsWindows()) { Console.WriteLine("только Windows"); return 1; }
-            line("Проверка буфера обмена, «Шёпот» 1.4.0");
+            line($"Проверка буфера обмена, «Шёпот» {App.Version}");
             // The user's clipboard is snapshotted before any test writes and restored at the end,
             // so running the check leaves the clipboard as it was.
             var before = Win.Clipboard.Snapshot();
-            // failed is reset after the snapshot, so only the checks below count toward the exit
-            // code.
-            failed = 0;
 
             // Крошечная картинка, но байт в байт: если снимок хоть где-то
             // позволит себе тронуть байты, проверка это покажет.
@@ -95,9 +92,9 @@ namespace Shepot
             say("чужая запись меняет счётчик", Win.Clipboard.Sequence() != seq);
 
             Win.Clipboard.SetText("прежний текст", false);
-            var before2 = Win.Clipboard.Snapshot();
+            var textSnap = Win.Clipboard.Snapshot();
             Win.Clipboard.SetText("надиктовано ", true);
-            Win.Clipboard.Restore(before2);
+            Win.Clipboard.Restore(textSnap);
             say("обычный текст возвращается", Win.Clipboard.GetText() == "прежний текст");
 
             // Случай «буфер был пустым» обязан работать.
@@ -115,8 +112,8 @@ namespace Shepot
             return failed > 0 ? 1 : 0;
         }
 
-        internal static bool Same(System.Collections.Generic.List<(uint fmt, byte[] data)> a,
-                                  System.Collections.Generic.List<(uint fmt, byte[] data)> b)
+        internal static bool Same(List<(uint fmt, byte[] data)> a,
+                                  List<(uint fmt, byte[] data)> b)
         {
             // Formats are matched by id rather than by position, so the order of the two lists
             // does not matter. Equal counts plus a byte match for every entry of a mean every
@@ -142,7 +139,7 @@ namespace Shepot
                 case "--format":
                 {
                     // Формат — первым словом; явный аргумент старше настроек.
-                    var rest = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Skip(args, 1));
+                    var rest = Enumerable.ToList(Enumerable.Skip(args, 1));
                     var fmt = Core.FormatterConfig.ParseFormat(Core.Settings.Shared.OutputFormat);
                     // Only "markdown" or "plain" as the first word is taken as the format; any
                     // other first word is treated as the input text.
@@ -164,10 +161,10 @@ namespace Shepot
                     // Сегменты с паузами (JSON, как отдаёт сервер) → авторазметка → конвейер.
                     if (args.Length < 2) return Unknown(args[0]);
                     System.Text.Json.JsonElement root;
-                    try { root = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(args[1])).RootElement; }
+                    try { root = System.Text.Json.JsonDocument.Parse(File.ReadAllText(args[1])).RootElement; }
                     catch { Console.WriteLine("не удалось прочитать " + args[1]); return 1; }
                     var corr = Core.Corrections.Load();
-                    var segs = new System.Collections.Generic.List<Core.SpeechSegment>();
+                    var segs = new List<Core.SpeechSegment>();
                     foreach (var item in root.EnumerateArray())
                     {
                         if (!item.TryGetProperty("text", out var t)) continue;
@@ -175,14 +172,14 @@ namespace Shepot
                         // start or end becomes 0.
                         int s = item.TryGetProperty("start", out var ss) ? (int)ss.GetDouble() : 0;
                         int e = item.TryGetProperty("end", out var ee) ? (int)ee.GetDouble() : 0;
-                        var ts = Core.Corrections.Apply(Core.Cleaner.Clean(t.GetString() ?? ""), corr);
+                        var text = Core.Corrections.Apply(Core.Cleaner.Clean(t.GetString() ?? ""), corr);
                         // Segments that are empty after cleanup and corrections are dropped before
                         // annotation.
-                        if (ts.Length > 0) segs.Add(new Core.SpeechSegment(ts, s, e));
+                        if (text.Length > 0) segs.Add(new Core.SpeechSegment(text, s, e));
                     }
-                    var macrosA = Core.MacroStore.LoadNormalized();
-                    var fAuto = new Core.FormatterConfig { Format = Core.OutputFormat.Markdown, Macros = macrosA };
-                    var annotated = Core.AutoFormatter.Annotate(segs, new System.Collections.Generic.HashSet<string>(macrosA.Keys));
+                    var macros = Core.MacroStore.LoadNormalized();
+                    var fAuto = new Core.FormatterConfig { Format = Core.OutputFormat.Markdown, Macros = macros };
+                    var annotated = Core.AutoFormatter.Annotate(segs, new HashSet<string>(macros.Keys));
                     if (annotated != null)
                     {
                         // The annotated markup goes to stderr, so stdout holds only the final
@@ -195,7 +192,7 @@ namespace Shepot
                         Console.Error.Write("[авторазметка не применена]\n\n");
                         // When annotation returns null, segment texts are joined with spaces and
                         // still formatted as Markdown.
-                        Console.WriteLine(Core.TextFormatter.Process(string.Join(" ", System.Linq.Enumerable.Select(segs, x => x.Text)), fAuto));
+                        Console.WriteLine(Core.TextFormatter.Process(string.Join(" ", Enumerable.Select(segs, x => x.Text)), fAuto));
                     }
                     return 0;
                 }
@@ -203,7 +200,7 @@ namespace Shepot
                 {
                     // Для отладки порога: вердикт отдельно по обеим «подписям» негативов.
                     if (args.Length < 2) return Unknown(args[0]);
-                    foreach (var p in System.Linq.Enumerable.Skip(args, 1))
+                    foreach (var p in Enumerable.Skip(args, 1))
                     {
                         // The same phrase is judged twice: with both scores at zero, and with 0.9
                         // and -1.2, which the label marks as the quiet case.
@@ -218,7 +215,7 @@ namespace Shepot
                     // Сегменты с полей, а не просто строкой.
                     if (args.Length < 2) return Unknown(args[0]);
                     System.Text.Json.JsonElement root;
-                    try { root = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(args[1])).RootElement; }
+                    try { root = System.Text.Json.JsonDocument.Parse(File.ReadAllText(args[1])).RootElement; }
                     catch { Console.WriteLine("не удалось прочитать json"); return 1; }
                     foreach (var s in Core.WhisperServer.ParseSegments(root))
                         Console.WriteLine($"[{s.StartMs}–{s.EndMs} мс] «{s.Text}»");
@@ -228,8 +225,8 @@ namespace Shepot
                 {
                     // Анализ речи: найденное + оценка + очистка.
                     if (args.Length < 2) return Unknown(args[0]);
-                    string id = args[1];
-                    var issues = Core.SpeechQuality.Analyze(id);
+                    string text = args[1];
+                    var issues = Core.SpeechQuality.Analyze(text);
                     foreach (var x in issues)
                     {
                         string tag = x.Kind switch
@@ -241,10 +238,10 @@ namespace Shepot
                         };
                         Console.WriteLine($"[{tag}] «{x.Text}» — {x.Hint}");
                     }
-                    int sc = Core.SpeechQuality.Score(issues);
-                    Console.WriteLine($"ОЦЕНКА: {Core.SpeechQuality.Stars(sc)} {sc} из 5 — {Core.SpeechQuality.Verdict(sc)}");
-                    var (ac, acN) = Core.SpeechQuality.AutoClean(id);
-                    Console.WriteLine($"ОЧИЩЕНО (−{acN}): {ac}");
+                    int score = Core.SpeechQuality.Score(issues);
+                    Console.WriteLine($"ОЦЕНКА: {Core.SpeechQuality.Stars(score)} {score} из 5 — {Core.SpeechQuality.Verdict(score)}");
+                    var (cleaned, removed) = Core.SpeechQuality.AutoClean(text);
+                    Console.WriteLine($"ОЧИЩЕНО (−{removed}): {cleaned}");
                     return 0;
                 }
                 case "--advisor-test":
@@ -252,17 +249,17 @@ namespace Shepot
                     // Редакция речи ИИ-моделью:
                     //   Shepot --advisor-test "текст" [1-5] [жанр]   → ИИ-ОЦЕНКА и ТЕКСТ: <правка>
                     if (args.Length < 2) return Unknown(args[0]);
-                    string ain = args[1];
-                    // A missing or non-numeric score falls back to 5; the genre falls back to
+                    string text = args[1];
+                    // A missing or non-numeric intensity falls back to 5; the style falls back to
                     // "neutral".
-                    int asc = (args.Length >= 3 && int.TryParse(args[2], out int ginp)) ? ginp : 5;
-                    string agen = args.Length >= 4 ? args[3] : "neutral";
-                    var ttask = Core.AdvisorEngine.Shared.Suggest(ain, agen, asc, true);
+                    int intensity = (args.Length >= 3 && int.TryParse(args[2], out int parsed)) ? parsed : 5;
+                    string style = args.Length >= 4 ? args[3] : "neutral";
+                    var task = Core.AdvisorEngine.Shared.Suggest(text, style, intensity, true);
                     try
                     {
                         // The console path blocks on the task; the message shown is the inner
                         // exception's when there is one.
-                        var result = ttask.GetAwaiter().GetResult();
+                        var result = task.GetAwaiter().GetResult();
                         Console.WriteLine("ИИ-ОЦЕНКА: " + (result.Score?.ToString() ?? "?") + " из 5");
                         Console.WriteLine("ТЕКСТ: " + result.Text);
                         return 0;
@@ -286,15 +283,15 @@ namespace Shepot
                 {
                     // Проверка ресэмплинга: файл подаётся блоками по 480 сэмплов и приводится к 16 кГц.
                     if (args.Length < 3) return Unknown(args[0]);
-                    var bytes = System.IO.File.ReadAllBytes(args[1]);
+                    var bytes = File.ReadAllBytes(args[1]);
                     // The sample rate and channel count are read at fixed WAV header offsets 24
                     // and 22, so the file is assumed to have a canonical 44-byte header.
                     int srate = BitConverter.ToInt32(bytes, 24);
                     int ch = BitConverter.ToInt16(bytes, 22);
-                    var mono = Core.WavWriter.Samples(bytes);
-                    if (mono == null || ch < 1) { Console.WriteLine("не удалось прочитать wav"); return 1; }
+                    var samples = Core.WavWriter.Samples(bytes);
+                    if (samples == null || ch < 1) { Console.WriteLine("не удалось прочитать wav"); return 1; }
                     var rs = new Core.Resampler16k(srate);
-                    var outS = new System.Collections.Generic.List<short>();
+                    var resampled = new List<short>();
                     var block = new float[480];
                     for (int i = 0; ; i++)
                     {
@@ -302,47 +299,47 @@ namespace Shepot
                         // samples, so block i starts at sample i*ch*480. With stereo, block 1
                         // begins at sample 960.
                         int off = i * ch * 480;
-                        if (off + ch > mono.Length) break;
+                        if (off + ch > samples.Length) break;
                         int n = 0;
                         // The inner loop stops early at end of data, so the last block may hold
                         // fewer than 480 frames; n carries that real count to Push.
-                        for (; n < block.Length && off + ch <= mono.Length; n++, off += ch)
+                        for (; n < block.Length && off + ch <= samples.Length; n++, off += ch)
                         {
                             float s = 0;
                             // Channels are averaged to mono and scaled from 16-bit to about -1..1.
                             // Two channels at 16384 each give (0.5+0.5)/2 = 0.5.
-                            for (int c = 0; c < ch; c++) s += mono[off + c] / 32768f;
+                            for (int c = 0; c < ch; c++) s += samples[off + c] / 32768f;
                             block[n] = s / ch;
                         }
-                        rs.Push(block, n, outS);
+                        rs.Push(block, n, resampled);
                     }
                     // Flush is called after the last Push so samples still buffered in the
                     // resampler reach the output.
-                    rs.Flush(outS);
-                    System.IO.File.WriteAllBytes(args[2], Core.WavWriter.Data(outS.ToArray(), 16000));
-                    // mono.Length / ch is the count of source frames; at 48000 Hz stereo, one
+                    rs.Flush(resampled);
+                    File.WriteAllBytes(args[2], Core.WavWriter.Data(resampled.ToArray(), 16000));
+                    // samples.Length / ch is the count of source frames; at 48000 Hz stereo, one
                     // second is 96000 samples / 2 = 48000 frames, and the output is about 16000.
-                    Console.WriteLine($"{srate} Гц × {ch} → 16000 Гц: {mono.Length / ch} → {outS.Count} сэмплов");
+                    Console.WriteLine($"{srate} Гц × {ch} → 16000 Гц: {samples.Length / ch} → {resampled.Count} сэмплов");
                     return 0;
                 }
                 case "--aec-test":
                 {
                     // Проверка чистки эха: микрофон и дорожка со звуком из колонок.
                     if (args.Length < 4) return Unknown(args[0]);
-                    var micB = Core.WavWriter.Samples(System.IO.File.ReadAllBytes(args[1]));
-                    var refB = Core.WavWriter.Samples(System.IO.File.ReadAllBytes(args[2]));
+                    var micB = Core.WavWriter.Samples(File.ReadAllBytes(args[1]));
+                    var refB = Core.WavWriter.Samples(File.ReadAllBytes(args[2]));
                     if (micB == null || refB == null) { Console.WriteLine("не удалось прочитать wav"); return 1; }
                     // The lag bounds are optional positional arguments; when missing or unparsable
                     // they default to -800 and 0.
                     int minLag = args.Length > 4 && int.TryParse(args[4], out int mlv) ? mlv : -800;
                     int initLag = args.Length > 5 && int.TryParse(args[5], out int ilv) ? ilv : 0;
                     var (outv, rep) = Core.EchoCanceller.Process(micB, refB, initLag, minLag);
-                    System.IO.File.WriteAllBytes(args[3], Core.WavWriter.Data(outv, 16000));
+                    File.WriteAllBytes(args[3], Core.WavWriter.Data(outv, 16000));
                     // Invariant culture keeps the decimal point a dot whatever the system locale
                     // is.
                     var inv = System.Globalization.CultureInfo.InvariantCulture;
-                    Console.WriteLine($"блоков {rep.Blocks}, задержка мс [{string.Join(" ", System.Linq.Enumerable.Select(rep.LagMs, v => v.ToString("F1", inv)))}], " +
-                                      $"расхождение ppm [{string.Join(" ", System.Linq.Enumerable.Select(rep.DriftPpm, v => v.ToString("F1", inv)))}], " +
+                    Console.WriteLine($"блоков {rep.Blocks}, задержка мс [{string.Join(" ", Enumerable.Select(rep.LagMs, v => v.ToString("F1", inv)))}], " +
+                                      $"расхождение ppm [{string.Join(" ", Enumerable.Select(rep.DriftPpm, v => v.ToString("F1", inv)))}], " +
                                       $"петля {(rep.Loop ? "true" : "false")}, {rep.ElapsedMs} мс, " +
                                       $"звука {(int)Core.EchoCanceller.VoicedMs(outv, 0.012f)} мс");
                     return 0;

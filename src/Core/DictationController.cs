@@ -307,15 +307,15 @@ public sealed class DictationController
     void ProcessResult(TranscriptionResult transcription) {
         var corrections = Corrections.Load();
         var displaySegments = new List<SpeechSegment>();
-        foreach (var seg0 in transcription.Segments) {
-            var segment = Corrections.Apply(Cleaner.Clean(seg0.Text), corrections);
-            if (segment.Length == 0) continue;
-            if (Hallucinations.ShouldDrop(segment, seg0.NoSpeechProb, seg0.AvgLogprob)) {
-                Log.Info($"Отброшен сегмент-галлюцинация: «{segment}» " +
-                         $"(noSpeech={seg0.NoSpeechProb:F2}, logprob={seg0.AvgLogprob:F2})");
+        foreach (var segment in transcription.Segments) {
+            var text = Corrections.Apply(Cleaner.Clean(segment.Text), corrections);
+            if (text.Length == 0) continue;
+            if (Hallucinations.ShouldDrop(text, segment.NoSpeechProb, segment.AvgLogprob)) {
+                Log.Info($"Отброшен сегмент-галлюцинация: «{text}» " +
+                         $"(noSpeech={segment.NoSpeechProb:F2}, logprob={segment.AvgLogprob:F2})");
                 continue;
             }
-            displaySegments.Add(new SpeechSegment(segment, seg0.StartMs, seg0.EndMs, seg0.NoSpeechProb, seg0.AvgLogprob));
+            displaySegments.Add(new SpeechSegment(text, segment.StartMs, segment.EndMs, segment.NoSpeechProb, segment.AvgLogprob));
         }
 
         string cleaned;
