@@ -38,7 +38,7 @@ public static class Diagnostics
             bool installed = app.StartsWith(programs, StringComparison.OrdinalIgnoreCase);
 
             L("── Программа");
-            L($"Шёпот 1.4.0 (сборка 7), " +
+            L($"Шёпот {App.Version} (сборка {App.Build}), " +
               $"{(installed ? "установлена" : "портативная")}: {app}");
             TimeSpan up = TimeSpan.Zero;
             // Reading the start time can throw; uptime then stays zero rather than aborting the
@@ -67,8 +67,8 @@ public static class Diagnostics
             try {
                 // Falls back to C:\ when the data path has no root.
                 var root = Path.GetPathRoot(Paths.Support) ?? "C:\\";
-                var dr = new DriveInfo(root);
-                L($"Диск {dr.Name}: свободно {Mb(dr.AvailableFreeSpace)}");
+                var drive = new DriveInfo(root);
+                L($"Диск {drive.Name}: свободно {Mb(drive.AvailableFreeSpace)}");
             } catch { }
 
             L("── Распознавание");

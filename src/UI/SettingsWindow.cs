@@ -391,7 +391,7 @@ public sealed class SettingsWindow : Window
         _hudAlpha.Value = 100 - s.HudOpacity;
         _hudAlphaLabel.Text = $"{100 - s.HudOpacity} %";
         _versionLabel.Text =
-            "Шёпот 1.4.0 (сборка 7) · " +
+            $"Шёпот {App.Version} (сборка {App.Build}) · " +
             "© 2026 Тихая Мастерская, г. Приречный · quietworks.example";
 
         // Clear() drops the selection, so the index is remembered and restored afterwards. This
