@@ -331,17 +331,17 @@ namespace Shepot
                     if (micB == null || refB == null) { Console.WriteLine("не удалось прочитать wav"); return 1; }
                     // The lag bounds are optional positional arguments; when missing or unparsable
                     // they default to -800 and 0.
-                    int minLag = args.Length > 4 && int.TryParse(args[4], out int mlv) ? mlv : -800;
-                    int initLag = args.Length > 5 && int.TryParse(args[5], out int ilv) ? ilv : 0;
-                    var (outv, rep) = Core.EchoCanceller.Process(micB, refB, initLag, minLag);
-                    File.WriteAllBytes(args[3], Core.WavWriter.Data(outv, 16000));
+                    int minLag = args.Length > 4 && int.TryParse(args[4], out int parsedMin) ? parsedMin : -800;
+                    int initLag = args.Length > 5 && int.TryParse(args[5], out int parsedInit) ? parsedInit : 0;
+                    var (cleaned, report) = Core.EchoCanceller.Process(micB, refB, initLag, minLag);
+                    File.WriteAllBytes(args[3], Core.WavWriter.Data(cleaned, 16000));
                     // Invariant culture keeps the decimal point a dot whatever the system locale
                     // is.
                     var inv = System.Globalization.CultureInfo.InvariantCulture;
-                    Console.WriteLine($"блоков {rep.Blocks}, задержка мс [{string.Join(" ", Enumerable.Select(rep.LagMs, v => v.ToString("F1", inv)))}], " +
-                                      $"расхождение ppm [{string.Join(" ", Enumerable.Select(rep.DriftPpm, v => v.ToString("F1", inv)))}], " +
-                                      $"петля {(rep.Loop ? "true" : "false")}, {rep.ElapsedMs} мс, " +
-                                      $"звука {(int)Core.EchoCanceller.VoicedMs(outv, 0.012f)} мс");
+                    Console.WriteLine($"блоков {report.Blocks}, задержка мс [{string.Join(" ", Enumerable.Select(report.LagMs, v => v.ToString("F1", inv)))}], " +
+                                      $"расхождение ppm [{string.Join(" ", Enumerable.Select(report.DriftPpm, v => v.ToString("F1", inv)))}], " +
+                                      $"петля {(report.Loop ? "true" : "false")}, {report.ElapsedMs} мс, " +
+                                      $"звука {(int)Core.EchoCanceller.VoicedMs(cleaned, 0.012f)} мс");
                     return 0;
                 }
                 case "--diag":
