@@ -139,7 +139,7 @@ namespace Shepot
                 case "--format":
                 {
                     // Формат — первым словом; явный аргумент старше настроек.
-                    var rest = Enumerable.ToList(Enumerable.Skip(args, 1));
+                    var rest = args.Skip(1).ToList();
                     var fmt = Core.FormatterConfig.ParseFormat(Core.Settings.Shared.OutputFormat);
                     // Only "markdown" or "plain" as the first word is taken as the format; any
                     // other first word is treated as the input text.
@@ -192,7 +192,7 @@ namespace Shepot
                         Console.Error.Write("[авторазметка не применена]\n\n");
                         // When annotation returns null, segment texts are joined with spaces and
                         // still formatted as Markdown.
-                        Console.WriteLine(Core.TextFormatter.Process(string.Join(" ", Enumerable.Select(segs, x => x.Text)), fAuto));
+                        Console.WriteLine(Core.TextFormatter.Process(string.Join(" ", segs.Select(x => x.Text)), fAuto));
                     }
                     return 0;
                 }
@@ -200,7 +200,7 @@ namespace Shepot
                 {
                     // Для отладки порога: вердикт отдельно по обеим «подписям» негативов.
                     if (args.Length < 2) return Unknown(args[0]);
-                    foreach (var p in Enumerable.Skip(args, 1))
+                    foreach (var p in args.Skip(1))
                     {
                         // The same phrase is judged twice: with both scores at zero, and with 0.9
                         // and -1.2, which the label marks as the quiet case.
@@ -338,8 +338,8 @@ namespace Shepot
                     // Invariant culture keeps the decimal point a dot whatever the system locale
                     // is.
                     var inv = System.Globalization.CultureInfo.InvariantCulture;
-                    Console.WriteLine($"блоков {report.Blocks}, задержка мс [{string.Join(" ", Enumerable.Select(report.LagMs, v => v.ToString("F1", inv)))}], " +
-                                      $"расхождение ppm [{string.Join(" ", Enumerable.Select(report.DriftPpm, v => v.ToString("F1", inv)))}], " +
+                    Console.WriteLine($"блоков {report.Blocks}, задержка мс [{string.Join(" ", report.LagMs.Select(v => v.ToString("F1", inv)))}], " +
+                                      $"расхождение ppm [{string.Join(" ", report.DriftPpm.Select(v => v.ToString("F1", inv)))}], " +
                                       $"петля {(report.Loop ? "true" : "false")}, {report.ElapsedMs} мс, " +
                                       $"звука {(int)Core.EchoCanceller.VoicedMs(cleaned, 0.012f)} мс");
                     return 0;
